@@ -125,7 +125,7 @@ namespace BrasaVel
             var ifaces = NetworkInterface.GetAllNetworkInterfaces()
                 .Where(n => n.OperationalStatus == OperationalStatus.Up)
                 .Where(n => Regex.IsMatch(n.Name + " " + n.Description, @"tun|tap|wintun|wireguard|vpn", RegexOptions.IgnoreCase))
-                .Where(n => !Regex.IsMatch(n.Name + " " + n.Description, @"BrasaVel|CALVOTOR app", RegexOptions.IgnoreCase))
+                .Where(n => !Regex.IsMatch(n.Name + " " + n.Description, @"BrasaVel|CALVOTOR app|AV app", RegexOptions.IgnoreCase))
                 .Select(n => n.Name).ToList();
 
             // The SortedSet removes case-insensitive duplicates and sorts names, so ten instances
@@ -187,6 +187,8 @@ namespace BrasaVel
         // Ping с DF: 1472 байт данных = пакет 1500, 1372 = 1400
         static DiagStep Mtu()
         {
+            // AV_MTU_HOST, if set, replaces the address that is pinged.
+            string host = Environment.GetEnvironmentVariable("AV_MTU_HOST") ?? "1.1.1.1";
             bool Ok(int size)
             {
                 try
@@ -196,7 +198,7 @@ namespace BrasaVel
                         // The payload plus 28 bytes of IPv4 and ICMP headers makes the packet
                         // size. With DontFragment, an oversized packet fails instead of being
                         // split; the timeout is 1500 ms per attempt.
-                        var r = p.Send("1.1.1.1", 1500, new byte[size], new PingOptions(64, true));
+                        var r = p.Send(host, 1500, new byte[size], new PingOptions(64, true));
                         return r.Status == IPStatus.Success;
                     }
                 }
@@ -206,7 +208,7 @@ namespace BrasaVel
             // The smaller size is tried only after the full size fails, so "ok" means 1500 bytes
             // passed and this warning means only 1400 did.
             if (Ok(1372)) return Step("warn", "путь держит 1400 байт, но не 1500 — в TUN ядро режет пакеты само, в режиме прокси сайты могут «висеть»");
-            return Step("warn", "большие пакеты не проходят вовсе (или 1.1.1.1 не отвечает на ping)");
+            return Step("warn", "большие пакеты не проходят вовсе (или " + host + " не отвечает на ping)");
         }
 
         // Серверы пингуем TLS-рукопожатием: голый TCP проходит и при блокировке по SNI.

@@ -52,7 +52,7 @@ namespace BrasaVel
             if (testPort == 0)
                 route.Insert(3, Json.D("type", "logical", "mode", "and",
                     "rules", Json.L(new object[] {
-                        Json.D("process_name", Json.L(new object[] { "AV app.exe" })),
+                        Json.D("process_name", Json.L(new object[] { Install.ExeName })),
                         Json.D("ip_cidr", Json.L(new object[] { "198.18.0.0/15" }), "invert", true) }),
                     "outbound", "direct"));
             // Для ядра приложение — только имя процесса на Windows, пути правила нет в принципе.

@@ -76,7 +76,7 @@ namespace BrasaVel
                     Data = new State();
                     // Duplicate URLs are added once; the Id is Links.Sha of the URL, so the same
                     // URL always gets the same Id.
-                    foreach (Match m in Regex.Matches(raw, "\"url\"\\s*:\\s*\"(https?://[^\"]+)\""))
+                    foreach (Match m in Regex.Matches(raw, "\"Url\"\\s*:\\s*\"(https?://[^\"]+)\""))
                         if (!Data.Subs.Any(x => x.Url == m.Groups[1].Value))
                             Data.Subs.Add(new Sub { Id = Links.Sha(m.Groups[1].Value), Url = m.Groups[1].Value });
                 }

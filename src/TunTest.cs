@@ -279,7 +279,7 @@ namespace BrasaVel
             // Prints yes only when no other tunnel is listed and no adapter carrying the app's
             // name is up.
             P("    туннель снят: " + (Controller.OtherTunnels().Any() || NetworkInterface.GetAllNetworkInterfaces()
-                .Any(n => n.Name == "CALVOTOR app" && n.OperationalStatus == OperationalStatus.Up) ? "нет" : "да"));
+                .Any(n => n.Name.StartsWith("AV app ") && n.OperationalStatus == OperationalStatus.Up) ? "нет" : "да"));
 
             P("");
             P("журнал ядра и туннеля (последние строки):");

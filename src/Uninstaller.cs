@@ -28,7 +28,7 @@ namespace BrasaVel
         /// </summary>
         static bool Machine { get { return Install.Same(InstallDir, Install.ProgramDir); } }
 
-        static void KillOthers()
+        static void KillOthers(int spare = 0)
         {
             // Закрываем другие копии и их ядра xray/sing-box.
             int self = Process.GetCurrentProcess().Id;
@@ -37,8 +37,9 @@ namespace BrasaVel
             {
                 try
                 {
-                    // The current process is skipped, since it still has to finish the uninstall.
-                    if (p.Id == self)
+                    // The current process and the user part waiting for it (spare) are skipped,
+                    // since both still have to finish the uninstall.
+                    if (p.Id == self || p.Id == spare)
                         continue;
                     // Ядра трогаем только из своей папки core.
                     if (!p.ProcessName.Equals("CALVOTOR app", StringComparison.OrdinalIgnoreCase))
@@ -64,7 +65,7 @@ namespace BrasaVel
         // регистрация и папка после выхода процесса waitPid.
         public static void AdminPart(int waitPid)
         {
-            KillOthers();
+            KillOthers(waitPid);
             Sys.DeleteTasks();
             if (!Machine)
                 return;

@@ -133,7 +133,7 @@ public static class App
         // Без прав: запуск через задачу планировщика, если она указывает на этот exe
         if (!admin && !args.Contains("--no-task"))
         {
-            var target = Sys.TaskTarget("AV app");
+            var target = Sys.TaskTarget("CALVOTOR app");
             if (target != null && Install.Same(target, Sys.ExePath) && Sys.RunTask()) return 0;
         }
 
@@ -152,163 +152,174 @@ public static class App
             return 0;
         }
         showSignal = new EventWaitHandle(false, EventResetMode.AutoReset, @"Local\BrasaVel.show" + space);
+        return Gui.RunWindow(args, admin);
+    }
 
-        // With explicit shutdown, hiding or closing the window never ends the app; only Quit and
-        // RestartForUpdate call Shutdown.
-        var app = new Application { ShutdownMode = ShutdownMode.OnExplicitShutdown };
-
-        AppDomain.CurrentDomain.UnhandledException += (s, e) =>
+    /// <summary>
+    /// The window's part of Main, in a class of its own: the cache of its lambdas holds WPF
+    /// delegate types, so the command-line modes in Main start without loading WPF.
+    /// </summary>
+    static class Gui
+    {
+        internal static int RunWindow(string[] args, bool admin)
         {
-            // Crashes are appended to app.log with a timestamp; logging errors are ignored so the
-            // handler itself never throws.
-            try { File.AppendAllText(Path.Combine(Store.LogDir, "app.log"), DateTime.Now + "  ПАДЕНИЕ  " + e.ExceptionObject + Environment.NewLine); } catch { }
-        };
-        TaskScheduler.UnobservedTaskException += (s, e) =>
-        {
-            try { File.AppendAllText(Path.Combine(Store.LogDir, "app.log"), DateTime.Now + "  задача  " + e.Exception + Environment.NewLine); } catch { }
-            // Marking the exception observed keeps an unawaited failed task from escalating after
-            // it has been logged.
-            e.SetObserved();
-        };
-        app.DispatcherUnhandledException += (s, e) =>
-        {
-            try { File.AppendAllText(Path.Combine(Store.LogDir, "app.log"), DateTime.Now + "  " + e.Exception + Environment.NewLine); } catch { }
-            // shell can still be null if a dispatcher exception happens before the Shell is
-            // created, hence the null-conditional call.
-            shell?.Toast("Ошибка: " + e.Exception.Message, "bad");
-            // Marking it handled keeps the process running after a UI-thread exception.
-            e.Handled = true;
-        };
+            // With explicit shutdown, hiding or closing the window never ends the app; only Quit and
+            // RestartForUpdate call Shutdown.
+            var app = new Application { ShutdownMode = ShutdownMode.OnExplicitShutdown };
 
-        C = new Controller { IsAdmin = admin };
-
-        bool hidden = args.Contains("--hidden");
-
-        // Готовый пакет ставим до показа окна
-        var pending = Updater.StagedAtStart(C.Data.UpdateReady);
-
-        // A staged package is applied before any window appears. On failure, UpdateReady is
-        // cleared and saved and the package is dropped, so the next start does not retry it.
-        if (pending != null)
-        {
-            try
+            AppDomain.CurrentDomain.UnhandledException += (s, e) =>
             {
-                Updater.Apply(pending);
-                Updater.Drop();
-                UpdateFlow.Finish(C, pending, false);
-                // The mutex must be released before relaunching, or the new process would see it
-                // held and exit as a second instance.
-                single.ReleaseMutex();
-                Updater.Relaunch(hidden);
-                return 0;
-            }
-            catch (Exception e)
+                // Crashes are appended to app.log with a timestamp; logging errors are ignored so the
+                // handler itself never throws.
+                try { File.AppendAllText(Path.Combine(Store.LogDir, "app.log"), DateTime.Now + "  ПАДЕНИЕ  " + e.ExceptionObject + Environment.NewLine); } catch { }
+            };
+            TaskScheduler.UnobservedTaskException += (s, e) =>
             {
-                UpdateFlow.Log("обновление при запуске не встало: " + e.Message);
-                C.Data.UpdateReady = null; C.Store.Save(); Updater.Drop();
-            }
-        }
-        C.RecoverProxy();
-        shell = new Shell(C);
-        shell.Hidden = () =>
-        {
-            // TrayHinted is persisted, so the "still running in the tray" balloon appears only the
-            // first time the window is hidden.
-            if (!C.Data.TrayHinted) { C.Data.TrayHinted = true; C.Store.Save(false);
-                tray.ShowBalloonTip(5000, "AV app работает в трее",
-                    "VPN не отключён. Иконка — возле часов; Ctrl+Alt+V — включить или выключить.",
-                    ToolTipIcon.Info); }
-        };
-        SetupTray();
-        ReadXrayVersion();
-        SetupUpdates();
-
-        // Background thread blocks on the show event and marshals ShowWindow to the UI thread on
-        // each signal; IsBackground keeps it from holding the process open.
-        new Thread(() =>
-        {
-            while (true)
+                try { File.AppendAllText(Path.Combine(Store.LogDir, "app.log"), DateTime.Now + "  задача  " + e.Exception + Environment.NewLine); } catch { }
+                // Marking the exception observed keeps an unawaited failed task from escalating after
+                // it has been logged.
+                e.SetObserved();
+            };
+            app.DispatcherUnhandledException += (s, e) =>
             {
-                showSignal.WaitOne();
-                app.Dispatcher.BeginInvoke(new Action(() => shell.ShowWindow()));
-            }
-        }) { IsBackground = true }.Start();
+                try { File.AppendAllText(Path.Combine(Store.LogDir, "app.log"), DateTime.Now + "  " + e.Exception + Environment.NewLine); } catch { }
+                // shell can still be null if a dispatcher exception happens before the Shell is
+                // created, hence the null-conditional call.
+                shell?.Toast("Ошибка: " + e.Exception.Message, "bad");
+                // Marking it handled keeps the process running after a UI-thread exception.
+                e.Handled = true;
+            };
 
-        shell.W.SourceInitialized += (s, e) =>
-        {
-            IntPtr h = new WindowInteropHelper(shell.W).Handle;
-            // Modifiers are Alt, Control and no-repeat from the Win32 RegisterHotKey flags, with
-            // hotkey id 1.
-            RegisterHotKey(h, 1, 0x0001 | 0x0002 | 0x4000, 0x56); // Ctrl+Alt+V
-            HwndSource.FromHwnd(h).AddHook((IntPtr hwnd, int msg, IntPtr wp, IntPtr lp, ref bool handled) =>
+            C = new Controller { IsAdmin = admin };
+
+            bool hidden = args.Contains("--hidden");
+
+            // Готовый пакет ставим до показа окна
+            var pending = Updater.StagedAtStart(C.Data.UpdateReady);
+
+            // A staged package is applied before any window appears. On failure, UpdateReady is
+            // cleared and saved and the package is dropped, so the next start does not retry it.
+            if (pending != null)
             {
-                // 0x0312 is WM_HOTKEY; the id check makes sure only this app's hotkey toggles the
-                // connection.
-                if (msg == 0x0312 && wp.ToInt32() == 1) { shell.ToggleFromOutside(); handled = true; }
-                return IntPtr.Zero;
-            });
-        };
-        // A hidden start still creates the window handle, so SourceInitialized fires and the
-        // hotkey works without showing the window.
-        if (hidden) new WindowInteropHelper(shell.W).EnsureHandle(); else shell.W.Show();
-
-        // Runs at ApplicationIdle, after the window and tray are ready.
-        app.Dispatcher.BeginInvoke(new Action(async () =>
-        {
-            // Первый запуск: чтобы не смотреть в пустой счётчик, сразу к серверам
-            if (C.Data.Subs.Count + C.Data.Manual.Count == 0) shell.GoTo("servers");
-
-            // The admin prompt appears only for a visible start in TUN mode without elevation; a
-            // hidden start skips it.
-            if (!admin && C.S.Mode == "tun" && !hidden)
-                ((FrameworkElement)shell.W.FindName("AdminModal")).Visibility = Visibility.Visible;
-
-            _ = Autos();
-
-            // После обновления — сводка релиза: на скрытом старте всплывающим сообщением в трее
-            if (C.Data.UpdatedFrom != null)
-            {
-                // UpdatedFrom is cleared and saved before anything is shown, so the release
-                // summary appears only once.
-                var from = C.Data.UpdatedFrom; C.Data.UpdatedFrom = null; C.Store.Save(false);
-                if (hidden) tray.ShowBalloonTip(6000, "AV app обновлён до " + Version, Clip(string.Join(" · ", C.Data.UpdateNotes ?? new()), 250), ToolTipIcon.Info);
-                else shell.ShowUpdated(from);
-            }
-            // Resume comes from the stored flag or from --resume, and the flag is cleared so it
-            // applies to one start only.
-            bool resume = C.Data.ResumeAfterUpdate || args.Contains("--resume");
-            if (resume) { C.Data.ResumeAfterUpdate = false; C.Store.Save(false); }
-            // Connects only when a server is selected, and in TUN mode only when elevated; the 800
-            // ms delay comes before Connect, and failures become a toast.
-            if (C.S.AutoConnect || resume)
-                if (C.Data.Selected != null && (admin || C.S.Mode != "tun"))
+                try
                 {
-                    await Task.Delay(800);
-                    try { await C.Connect(); } catch (Exception x) { shell.Toast(x.Message, "bad"); }
+                    Updater.Apply(pending);
+                    Updater.Drop();
+                    UpdateFlow.Finish(C, pending, false);
+                    // The mutex must be released before relaunching, or the new process would see it
+                    // held and exit as a second instance.
+                    single.ReleaseMutex();
+                    Updater.Relaunch(hidden);
+                    return 0;
                 }
-        }), System.Windows.Threading.DispatcherPriority.ApplicationIdle);
-
-        // Every 10 minutes, a subscription is refreshed once its age exceeds its interval in
-        // hours, or 12 hours when Meta is missing or the interval is not positive. For example, an
-        // interval of 6 and UpdatedAt 7 hours ago gives 25,200,000 > 21,600,000, so it refreshes.
-        var timer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMinutes(10) };
-        timer.Tick += async (s, e) =>
-        {
-            // ToList iterates over a copy, so RefreshSub can change C.Data.Subs during the loop; a
-            // failed refresh is retried on the next tick.
-            foreach (var sub in C.Data.Subs.ToList())
-            {
-                int hours = sub.Meta?.Interval > 0 ? sub.Meta.Interval : 12;
-                if (DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - sub.UpdatedAt > (long)hours * 3600_000)
-                    try { await C.RefreshSub(sub); } catch { }
+                catch (Exception e)
+                {
+                    UpdateFlow.Log("обновление при запуске не встало: " + e.Message);
+                    C.Data.UpdateReady = null; C.Store.Save(); Updater.Drop();
+                }
             }
-        };
-        timer.Start();
+            C.RecoverProxy();
+            shell = new Shell(C);
+            shell.Hidden = () =>
+            {
+                // TrayHinted is persisted, so the "still running in the tray" balloon appears only the
+                // first time the window is hidden.
+                if (!C.Data.TrayHinted) { C.Data.TrayHinted = true; C.Store.Save(false);
+                    tray.ShowBalloonTip(5000, "AV app работает в трее",
+                        "VPN не отключён. Иконка — возле часов; Ctrl+Alt+V — включить или выключить.",
+                        ToolTipIcon.Info); }
+            };
+            SetupTray();
+            ReadXrayVersion();
+            SetupUpdates();
 
-        if (Environment.GetEnvironmentVariable("AV_SHOT") != null) Shots(app);
+            // Background thread blocks on the show event and marshals ShowWindow to the UI thread on
+            // each signal; IsBackground keeps it from holding the process open.
+            new Thread(() =>
+            {
+                while (true)
+                {
+                    showSignal.WaitOne();
+                    app.Dispatcher.BeginInvoke(new Action(() => shell.ShowWindow()));
+                }
+            }) { IsBackground = true }.Start();
 
-        app.Run();
-        return 0;
+            shell.W.SourceInitialized += (s, e) =>
+            {
+                IntPtr h = new WindowInteropHelper(shell.W).Handle;
+                // Modifiers are Alt, Control and no-repeat from the Win32 RegisterHotKey flags, with
+                // hotkey id 1.
+                RegisterHotKey(h, 1, 0x0001 | 0x0002 | 0x4000, 0x56); // Ctrl+Alt+V
+                HwndSource.FromHwnd(h).AddHook((IntPtr hwnd, int msg, IntPtr wp, IntPtr lp, ref bool handled) =>
+                {
+                    // 0x0312 is WM_HOTKEY; the id check makes sure only this app's hotkey toggles the
+                    // connection.
+                    if (msg == 0x0312 && wp.ToInt32() == 1) { shell.ToggleFromOutside(); handled = true; }
+                    return IntPtr.Zero;
+                });
+            };
+            // A hidden start still creates the window handle, so SourceInitialized fires and the
+            // hotkey works without showing the window.
+            if (hidden) new WindowInteropHelper(shell.W).EnsureHandle(); else shell.W.Show();
+
+            // Runs at ApplicationIdle, after the window and tray are ready.
+            app.Dispatcher.BeginInvoke(new Action(async () =>
+            {
+                // Первый запуск: чтобы не смотреть в пустой счётчик, сразу к серверам
+                if (C.Data.Subs.Count + C.Data.Manual.Count == 0) shell.GoTo("servers");
+
+                // The admin prompt appears only for a visible start in TUN mode without elevation; a
+                // hidden start skips it.
+                if (!admin && C.S.Mode == "tun" && !hidden)
+                    ((FrameworkElement)shell.W.FindName("AdminModal")).Visibility = Visibility.Visible;
+
+                _ = Autos();
+
+                // После обновления — сводка релиза: на скрытом старте всплывающим сообщением в трее
+                if (C.Data.UpdatedFrom != null)
+                {
+                    // UpdatedFrom is cleared and saved before anything is shown, so the release
+                    // summary appears only once.
+                    var from = C.Data.UpdatedFrom; C.Data.UpdatedFrom = null; C.Store.Save(false);
+                    if (hidden) tray.ShowBalloonTip(6000, "AV app обновлён до " + Version, Clip(string.Join(" · ", C.Data.UpdateNotes ?? new()), 250), ToolTipIcon.Info);
+                    else shell.ShowUpdated(from);
+                }
+                // Resume comes from the stored flag or from --resume, and the flag is cleared so it
+                // applies to one start only.
+                bool resume = C.Data.ResumeAfterUpdate || args.Contains("--resume");
+                if (resume) { C.Data.ResumeAfterUpdate = false; C.Store.Save(false); }
+                // Connects only when a server is selected, and in TUN mode only when elevated; the 800
+                // ms delay comes before Connect, and failures become a toast.
+                if (C.S.AutoConnect || resume)
+                    if (C.Data.Selected != null && (admin || C.S.Mode != "tun"))
+                    {
+                        await Task.Delay(800);
+                        try { await C.Connect(); } catch (Exception x) { shell.Toast(x.Message, "bad"); }
+                    }
+            }), System.Windows.Threading.DispatcherPriority.ApplicationIdle);
+
+            // Every 10 minutes, a subscription is refreshed once its age exceeds its interval in
+            // hours, or 12 hours when Meta is missing or the interval is not positive. For example, an
+            // interval of 6 and UpdatedAt 7 hours ago gives 25,200,000 > 21,600,000, so it refreshes.
+            var timer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMinutes(10) };
+            timer.Tick += async (s, e) =>
+            {
+                // ToList iterates over a copy, so RefreshSub can change C.Data.Subs during the loop; a
+                // failed refresh is retried on the next tick.
+                foreach (var sub in C.Data.Subs.ToList())
+                {
+                    int hours = sub.Meta?.Interval > 0 ? sub.Meta.Interval : 12;
+                    if (DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - sub.UpdatedAt > (long)hours * 3600_000)
+                        try { await C.RefreshSub(sub); } catch { }
+                }
+            };
+            timer.Start();
+
+            if (Environment.GetEnvironmentVariable("AV_SHOT") != null) Shots(app);
+
+            app.Run();
+            return 0;
+        }
     }
 
     static void Shots(Application app)
