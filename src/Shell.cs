@@ -457,7 +457,7 @@ namespace BrasaVel
             if (v == "servers") RenderServers();
             if (v == "apps") LoadApps(false);
             if (v == "feed") RenderRules();
-            if (v == "settings") RenderSettings();
+            if (v == "settings") { RenderSettings(); var box = F<TextBox>("LogsBox"); box.Text = logText.ToString(); box.ScrollToEnd(); }
         }
 
         public void GoTo(string v) => Show(v);
@@ -896,10 +896,14 @@ namespace BrasaVel
             OpenExternal(site);
         }
 
+        string trayMode;
+
         void RenderHome()
         {
             F<RadioButton>("ModeTun").IsChecked = C.S.Mode == "tun";
             F<RadioButton>("ModeProxy").IsChecked = C.S.Mode != "tun";
+            // The tray menu carries the mode checkmarks too.
+            if (trayMode != C.S.Mode) { trayMode = C.S.Mode; App.UpdateTray(); }
             F<RadioButton>("RouteGlobal").IsChecked = C.S.Route != "smart";
             F<RadioButton>("RouteSmart").IsChecked = C.S.Route == "smart";
             // У сервера с готовой маршрутизацией «Россия напрямую» уже внутри:
@@ -1331,9 +1335,9 @@ namespace BrasaVel
             else if (block.Contains("Reality") && alive.Contains("Reality gRPC")) verdict = "Reality по TCP молчит, а gRPC жив — берите профили с gRPC.";
             else if (block.Count == 0) verdict = "Всё живо — оператор ничего не режет. Берите самый быстрый.";
             else verdict = "Молчат: " + string.Join(", ", block) + ". Остальное живо.";
-            // TCP pings reach only the server, so the note points to the proxy ping for a full
-            // check.
-            if (kind == "tcp") verdict += " (Пинг — до ответа самого сервера; полная проверка с открытием сайта — «Через прокси».)";
+            // TCP pings (stored as "tls") reach only the server, so the note points to the proxy
+            // ping for a full check.
+            if (kind == "tls") verdict += " (Пинг — до ответа самого сервера; полная проверка с открытием сайта — «Через прокси».)";
             F<TextBlock>("RadarText").Text = verdict;
         }
 

@@ -165,7 +165,7 @@ namespace BrasaVel
         public static readonly Brush GreenBg = B("#1A2EE6A0"), GoldBg = B("#1AFFCF5C"), OrangeBg = B("#1AFF7A1A"), RedBg = B("#1AFF6B6B"), NeutralBg = B("#80141E32"), CyanBg = B("#2E38D4DE"), VioletBg = B("#2E7C6CFF"), SoftBg = B("#298CA1C0");
         public static readonly Brush Line = B("#248CA1C0"), GoldLine = B("#4DFFCF5C"), RedLine = B("#59FF6B6B");
 
-        static readonly Regex Ri = new Regex(@"[\u{1F1E6}-\u{1F1FF}]{2}");
+        static readonly Regex Ri = new Regex(@"\uD83C([\uDDE6-\uDDFF])\uD83C([\uDDE6-\uDDFF])");
         static readonly Dictionary<string, ImageSource> flags = new Dictionary<string, ImageSource>();
         public static readonly string FlagsDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "flags");
 
