@@ -1,10 +1,12 @@
 /*
  * The system side: the scheduler tasks through the schtasks.exe stand-in (its tasks in a folder
  * of this run), and the system proxy as Controller and Engine set, restore and recover it. Each
- * test leaves the proxy settings as it found them.
+ * test leaves the proxy settings as it found them and its cores stopped.
  */
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Threading.Tasks;
 using BrasaVel;
 using Xunit;
 
@@ -18,9 +20,16 @@ namespace BrasaVel.Tests
         }
 
         readonly ProxyBackup before = SysProxy.Read();
-        public void Dispose() { SysProxy.Restore(before); }
+        readonly List<Controller> made = new List<Controller>();
+
+        public void Dispose()
+        {
+            foreach (var c in made) c.Disconnect().Wait();
+            SysProxy.Restore(before);
+        }
 
         static readonly ProxyBackup Foreign = new ProxyBackup { ProxyEnable = 1, ProxyServer = "127.0.0.1:10809", ProxyOverride = "<local>" };
+        static readonly ProxyBackup Pac = new ProxyBackup { AutoConfigURL = "http://127.0.0.1:1/proxy.pac" };
 
         static void AssertProxy(ProxyBackup want)
         {
@@ -29,17 +38,63 @@ namespace BrasaVel.Tests
                          (b.ProxyEnable, b.ProxyServer, b.ProxyOverride, b.AutoConfigURL));
         }
 
+        Controller Connectable(int farPort, string mode)
+        {
+            var c = new Controller { IsAdmin = true };
+            made.Add(c);
+            c.Data.Manual.Add(Servers.Vless("far", farPort));
+            c.Data.Selected = "t-far";
+            c.S.Mode = mode;
+            return c;
+        }
+
+        [Fact]
+        public async Task ProxyModeTakesTheSystemProxyAndGivesItBack()
+        {
+            // PAC and proxy both set: the PAC would win over ours, so it goes too.
+            var was = new ProxyBackup { ProxyEnable = 1, ProxyServer = Foreign.ProxyServer, ProxyOverride = Foreign.ProxyOverride, AutoConfigURL = Pac.AutoConfigURL };
+            SysProxy.Restore(was);
+            using (var far = new LocalHttp())
+            {
+                var c = Connectable(far.Port, "proxy");
+                await c.Connect();
+                Assert.True(SysProxy.IsOurs(c.Engine.Ports.Http));
+                Assert.Equal("", SysProxy.Read().AutoConfigURL);
+                Assert.Equal(c.Engine.Ports.Http, c.Data.ProxyOwnedPort);
+                await c.Disconnect();
+                AssertProxy(was);
+                Assert.Null(c.Data.ProxyBackup);
+            }
+        }
+
+        [Fact]
+        public async Task TunSwitchesAForeignProxyOffForItsTime()
+        {
+            using (var far = new LocalHttp())
+                foreach (var foreign in new[] { Foreign, Pac, new ProxyBackup() })
+                {
+                    SysProxy.Restore(foreign);
+                    var c = Connectable(far.Port, "tun");
+                    await c.Connect();
+                    var during = SysProxy.Read();
+                    Assert.Equal((0, ""), (during.ProxyEnable, during.AutoConfigURL));
+                    bool wasOn = foreign.ProxyEnable != 0 || foreign.AutoConfigURL != "";
+                    Assert.Equal(wasOn ? -1 : 0, c.Data.ProxyOwnedPort);
+                    await c.Disconnect();
+                    AssertProxy(foreign);
+                }
+        }
+
         [Fact]
         public void RegisterTasksAndAutostart()
         {
-            Assert.Equal(0, Sys.RegisterTasks());
+            Assert.Equal(0, App.Main(new[] { "--register-tasks" }));
             Assert.Equal(Sys.ExePath, Sys.TaskTarget("CALVOTOR app"));
 
             Assert.True(Sys.SetAutostart(true));
             Assert.Equal(Sys.ExePath, Sys.TaskTarget("CALVOTOR app autostart"));
             Assert.True(Sys.SetAutostart(false));
             Assert.False(Sys.TaskExists("CALVOTOR app autostart"));
-            Assert.Null(Sys.TaskTarget("CALVOTOR app autostart"));
         }
 
         [Fact]

@@ -125,7 +125,8 @@ namespace BrasaVel.Tests
                 return err;
             }
             Run("req -x509 -newkey rsa:2048 -nodes -keyout k.pem -out c.pem -days 2 -subj /CN=localhost");
-            Run("pkcs12 -export -inkey k.pem -in c.pem -out c.pfx -passout pass:t");
+            // the older PBE algorithms: Mono cannot read what OpenSSL 3 writes by default
+            Run("pkcs12 -export -inkey k.pem -in c.pem -out c.pfx -passout pass:t -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1");
             return cert = new X509Certificate2(Path.Combine(dir, "c.pfx"), "t");
         }
 

@@ -1,0 +1,39 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Xunit;
+
+namespace BrasaVel.Tests
+{
+    public class DiagTests : TestBase
+    {
+        [Fact]
+        public void RunAllReportsEightStepsInOrder()
+        {
+            Environment.SetEnvironmentVariable("AV_MTU_HOST", "127.0.0.1");
+            var was = SysProxy.Read();
+            SysProxy.Restore(new ProxyBackup { ProxyEnable = 1, ProxyServer = "10.9.9.9:3128" });
+            var steps = new List<DiagStep>();
+            try
+            {
+                using (var live = new TlsFarEnd())
+                {
+                    var servers = new List<Server> { Servers.Vless("live", live.Port), Servers.Vless("dead", 1) };
+                    Diag.RunAll(servers, 20809, s => { lock (steps) steps.Add(s); }).Wait(60000);
+                }
+            }
+            finally { SysProxy.Restore(was); }
+
+            var ids = new[] { "net", "clock", "conflict", "proxy", "dns", "ipv6", "mtu", "servers" };
+            Assert.Equal(ids.SelectMany(id => new[] { id, id }), steps.Select(s => s.Id));
+            Assert.All(steps.Where((s, i) => i % 2 == 0), s => Assert.Equal("run", s.State));
+            Assert.All(steps.Where((s, i) => i % 2 == 1), s => Assert.Contains(s.State, new[] { "ok", "warn", "bad" }));
+            var v = steps.Where((s, i) => i % 2 == 1).ToDictionary(s => s.Id);
+            Assert.Equal("ok", v["mtu"].State);
+            Assert.Equal("warn", v["proxy"].State);
+            Assert.Contains("10.9.9.9:3128", v["proxy"].Text);
+            Assert.Equal("warn", v["servers"].State);
+            Assert.Contains("отвечают 1 из 2", v["servers"].Text);
+        }
+    }
+}
