@@ -1,11 +1,14 @@
 /*
  * Tests of the core configs: XrayConfig.Build's rule order for proxy and TUN, global and smart,
  * the app and domain rules in it and in SingBox.Build, a json server's balancer and socks/http
- * rules, and the shortened TLS fingerprints.
+ * rules, the shortened TLS fingerprints, and the copy of the settings that Engine gives xray
+ * under a TUN tunnel.
  */
 using System.Collections;
+using System.IO;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace BrasaVel.Tests
@@ -143,6 +146,25 @@ namespace BrasaVel.Tests
             cfg = XrayConfig.Build(json, new Settings(), P);
             Assert.Equal(new[] { "ios", "hellochrome_120", "hellochrome_120", "qq", "(none)" },
                 Json.Arr(Json.Get(cfg, "outbounds")).Take(5).Select(Fp));
+        }
+
+        [Fact]
+        public async Task TunEngineGivesXrayAProxyModeCopyOfTheSettings()
+        {
+            var e = new Engine();
+            var s = new Settings { Mode = "tun" };
+            s.AppRules["steam.exe"] = "direct";
+            try
+            {
+                await e.Start(Servers.Vless("de", 443), s);
+                string run = Path.Combine(Store.Dir, "run");
+                var xray = Json.Obj(Json.Parse(File.ReadAllText(Path.Combine(run, "config.json"))));
+                Assert.Equal(new[] { "socks", "http" }, Tags(xray, "inbounds"));
+                Assert.Equal(new[] { Torrent, Private }, XrayRules(xray));
+                Assert.Contains("steam.exe", File.ReadAllText(Path.Combine(run, "tun.json")));
+                Assert.Equal("tun", s.Mode);
+            }
+            finally { await e.Stop(); }
         }
     }
 }

@@ -30,8 +30,8 @@ namespace BrasaVel.Tests
     /// The release server on 127.0.0.1. Updater reads AV_UPDATE_URL once per process, so the
     /// module initializer starts the server and points the variable at it before any test runs,
     /// whichever test class reaches Updater first; it also runs TestBase's static constructor
-    /// first, for the same reason (StageRoot follows AV_USERDATA). Files maps a request path to its body; null is
-    /// a 404. Asked records the paths requested.
+    /// first, for the same reason (StageRoot follows AV_USERDATA). Files maps a request path to
+    /// its body; null is a 404. Asked records the paths requested.
     /// </summary>
     static class UpdateServer
     {
