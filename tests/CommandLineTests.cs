@@ -14,11 +14,6 @@ namespace BrasaVel.Tests
 {
     public class CommandLineTests : TestBase
     {
-        static CommandLineTests()
-        {
-            Environment.SetEnvironmentVariable("AV_SCHTASKS_DIR", Path.Combine(Root, "tasks"));
-        }
-
         [Fact]
         public void ApplyUpdateExitsWithTheHelpersCode()
         {

@@ -16,16 +16,16 @@ using Xunit;
 
 namespace BrasaVel.Tests
 {
-    public class CoreTests : TestBase, IDisposable
+    public class CoreTests : TestBase
     {
         readonly Controller c = new Controller();
 
         public CoreTests() { Environment.SetEnvironmentVariable("AV_TEST_NOSYSPROXY", "1"); }
 
-        public void Dispose()
+        public override void Dispose()
         {
             c.Disconnect().Wait();
-            Environment.SetEnvironmentVariable("AV_TEST_NOSYSPROXY", null);
+            base.Dispose();
         }
 
         void Use(Server s, string mode)

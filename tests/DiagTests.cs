@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace BrasaVel.Tests
@@ -8,7 +9,7 @@ namespace BrasaVel.Tests
     public class DiagTests : TestBase
     {
         [Fact]
-        public void RunAllReportsEightStepsInOrder()
+        public async Task RunAllReportsEightStepsInOrder()
         {
             Environment.SetEnvironmentVariable("AV_MTU_HOST", "127.0.0.1");
             var was = SysProxy.Read();
@@ -19,7 +20,7 @@ namespace BrasaVel.Tests
                 using (var live = new TlsFarEnd())
                 {
                     var servers = new List<Server> { Servers.Vless("live", live.Port), Servers.Vless("dead", 1) };
-                    Diag.RunAll(servers, 20809, s => { lock (steps) steps.Add(s); }).Wait(60000);
+                    await Diag.RunAll(servers, 20809, s => { lock (steps) steps.Add(s); });
                 }
             }
             finally { SysProxy.Restore(was); }

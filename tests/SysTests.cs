@@ -12,20 +12,16 @@ using Xunit;
 
 namespace BrasaVel.Tests
 {
-    public class SysTests : TestBase, IDisposable
+    public class SysTests : TestBase
     {
-        static SysTests()
-        {
-            Environment.SetEnvironmentVariable("AV_SCHTASKS_DIR", Path.Combine(Root, "tasks"));
-        }
-
         readonly ProxyBackup before = SysProxy.Read();
         readonly List<Controller> made = new List<Controller>();
 
-        public void Dispose()
+        public override void Dispose()
         {
             foreach (var c in made) c.Disconnect().Wait();
             SysProxy.Restore(before);
+            base.Dispose();
         }
 
         static readonly ProxyBackup Foreign = new ProxyBackup { ProxyEnable = 1, ProxyServer = "127.0.0.1:10809", ProxyOverride = "<local>" };

@@ -17,20 +17,32 @@ using BrasaVel;
 
 namespace BrasaVel.Tests
 {
-    public abstract class TestBase
+    public abstract class TestBase : IDisposable
     {
         public static readonly string Root = Path.Combine(Path.GetTempPath(), "brasavel-tests-" + Process.GetCurrentProcess().Id);
 
         static TestBase()
         {
             Environment.SetEnvironmentVariable("AV_USERDATA", Path.Combine(Root, "data"));
+            Environment.SetEnvironmentVariable("AV_SCHTASKS_DIR", Path.Combine(Root, "tasks"));
         }
 
         protected TestBase()
         {
+            // the system proxy is the engine's unless a test leaves it alone
+            Environment.SetEnvironmentVariable("AV_TEST_NOSYSPROXY", null);
             Directory.CreateDirectory(Store.Dir);
             foreach (var f in Directory.GetFiles(Store.Dir)) File.Delete(f);
             foreach (var d in Directory.GetDirectories(Store.Dir)) Directory.Delete(d, true);
+        }
+
+        /// <summary>
+        /// A Store made in the test writes Save(false) 300 ms later: let that land before the next
+        /// test wipes the folder.
+        /// </summary>
+        public virtual void Dispose()
+        {
+            if (Directory.Exists(Store.LogDir)) Thread.Sleep(400);
         }
 
         /// <summary>Waits up to ms for cond, polling; true when it came.</summary>
@@ -44,19 +56,19 @@ namespace BrasaVel.Tests
 
     /// <summary>
     /// A plain HTTP/1.1 server on 127.0.0.1: each request's path goes to the handler, which gives
-    /// status, extra headers and body. With the default handler it is a proxy server's far end
+    /// status, extra headers and body (a string, sent as UTF-8, or bytes). With the default handler it is a proxy server's far end
     /// that answers 204, as the watchdog's probe expects. Hits counts the requests.
     /// </summary>
     public class LocalHttp : IDisposable
     {
         readonly TcpListener l = new TcpListener(IPAddress.Loopback, 0);
-        readonly Func<string, (int status, Dictionary<string, string> headers, string body)> handle;
+        readonly Func<string, (int status, Dictionary<string, string> headers, object body)> handle;
         public int Port => ((IPEndPoint)l.LocalEndpoint).Port;
         public string Url => "http://127.0.0.1:" + Port;
         public int Hits;
         public string LastHost = "";
 
-        public LocalHttp(Func<string, (int, Dictionary<string, string>, string)> handler = null)
+        public LocalHttp(Func<string, (int, Dictionary<string, string>, object)> handler = null)
         {
             handle = handler ?? (p => (204, null, ""));
             l.Start();
@@ -90,7 +102,7 @@ namespace BrasaVel.Tests
                 // a proxy's plain request carries the whole URL; the path is what follows the host
                 string path = parts[1].StartsWith("http") ? new Uri(parts[1]).PathAndQuery : parts[1];
                 var (status, headers, body) = handle(path);
-                var data = Encoding.UTF8.GetBytes(body ?? "");
+                var data = body as byte[] ?? Encoding.UTF8.GetBytes((string)body ?? "");
                 var resp = new StringBuilder("HTTP/1.1 " + status + " X\r\nContent-Length: " + data.Length + "\r\nConnection: close\r\n");
                 if (headers != null) foreach (var kv in headers) resp.Append(kv.Key + ": " + kv.Value + "\r\n");
                 var h2 = Encoding.UTF8.GetBytes(resp.Append("\r\n").ToString());

@@ -41,39 +41,15 @@ namespace BrasaVel.Tests
         [ModuleInitializer]
         internal static void Start()
         {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
             // TestBase points AV_USERDATA at the test folder, which Updater.StageRoot reads too
             RuntimeHelpers.RunClassConstructor(typeof(TestBase).TypeHandle);
-            Environment.SetEnvironmentVariable("AV_UPDATE_URL", "http://127.0.0.1:" + ((IPEndPoint)l.LocalEndpoint).Port + "/");
-            new Thread(() =>
+            var http = new LocalHttp(p =>
             {
-                while (true)
-                {
-                    var c = l.AcceptTcpClient();
-                    new Thread(() => Serve(c)) { IsBackground = true }.Start();
-                }
-            }) { IsBackground = true }.Start();
-        }
-
-        static void Serve(TcpClient c)
-        {
-            using (c)
-            try
-            {
-                var s = c.GetStream();
-                var head = new StringBuilder();
-                var b = new byte[1];
-                while (!head.ToString().EndsWith("\r\n\r\n") && s.Read(b, 0, 1) == 1) head.Append((char)b[0]);
-                string path = head.ToString().Split(' ')[1];
-                lock (Asked) Asked.Add(path);
-                var body = Files(path);
-                var h = Encoding.ASCII.GetBytes((body == null ? "HTTP/1.1 404 Not Found" : "HTTP/1.1 200 OK")
-                    + "\r\nContent-Length: " + (body?.Length ?? 0) + "\r\nConnection: close\r\n\r\n");
-                s.Write(h, 0, h.Length);
-                if (body != null) s.Write(body, 0, body.Length);
-            }
-            catch { }
+                lock (Asked) Asked.Add(p);
+                var body = Files(p);
+                return body == null ? (404, null, "") : (200, null, body);
+            });
+            Environment.SetEnvironmentVariable("AV_UPDATE_URL", http.Url + "/");
         }
 
         public static byte[] Gz(byte[] data)
