@@ -211,7 +211,7 @@ namespace BrasaVel
             return Step("warn", "большие пакеты не проходят вовсе (или " + host + " не отвечает на ping)");
         }
 
-        // Серверы пингуем TLS-рукопожатием: голый TCP проходит и при блокировке по SNI.
+        // Серверы с TLS пингуем TLS-рукопожатием: голый TCP проходит и при блокировке по SNI.
         static async Task<DiagStep> Servers(List<Server> servers)
         {
             // Unsupported servers are neither pinged nor counted in the totals shown to the user.

@@ -2,7 +2,8 @@
  * Small network measurements. Net picks free local ports for the core, times a plain TCP connect,
  * times an HTTP request made through a local SOCKS5 port (the watchdog's probe) and measures many
  * servers at once through a separate core started with XrayConfig.DelayTester. TlsPinger times a
- * TLS handshake straight to each server, with the server's own SNI.
+ * TLS handshake straight to each server, with the server's own SNI, or the TCP connect of a server
+ * without TLS.
  */
 using System;
 using System.Collections.Generic;
@@ -216,6 +217,8 @@ namespace BrasaVel
                 string sni = Json.Str(Json.Get(ss, "realitySettings"), "serverName");
                 if (sni == "") sni = Json.Str(Json.Get(ss, "tlsSettings"), "serverName");
                 if (sni == "") sni = host;
+                // A server without TLS has no handshake to time: its plain TCP connect is timed.
+                if (Json.Str(ss, "security", "none") == "none") return await Net.TcpPing(host, port, 5000);
                 var sw = Stopwatch.StartNew();
                 using (var c = new TcpClient())
                 {

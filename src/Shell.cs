@@ -941,8 +941,10 @@ namespace BrasaVel
                 F<TextBlock>("PickName").Text = "Сервер не выбран";
                 F<TextBlock>("PickLabel").Text = "добавьте подписку на вкладке «Серверы»";
                 F<TextBlock>("PickPing").Text = "—";
+                F<Image>("RouteFlag").Source = null;
                 F<TextBlock>("RouteName").Text = "—";
                 F<TextBlock>("RouteLabel").Text = "";
+                F<TextBlock>("MPing").Text = "—";
             }
             F<TextBlock>("RouteMode").Text = C.S.Mode == "tun" ? "TUN · весь компьютер" : "системный прокси";
             // The chip shows a dash when disconnected, "profile" for JSON servers, and otherwise
@@ -1723,7 +1725,7 @@ namespace BrasaVel
             // match neither pattern keep their current rule.
             F<Button>("PresetGames").Click += async (s, e) => await ApplyPreset(a => games.IsMatch(a.Exe) ? "direct" : null);
             F<Button>("PresetSocial").Click += async (s, e) => await ApplyPreset(a => social.IsMatch(a.Exe) ? "vpn" : null);
-            F<Button>("PresetReset").Click += async (s, e) => await Do(() => C.SetSettings(st => st.AppRules.Clear()));
+            F<Button>("PresetReset").Click += async (s, e) => await Do(() => C.SetSettings(st => { st.AppRules.Clear(); foreach (var a in allApps) a.Route = "auto"; }));
         }
 
         /// <summary>
@@ -2365,6 +2367,8 @@ namespace BrasaVel
                 else RefreshSelection();
             }
             if (view == "settings") RenderSettings();
+            if (view == "feed") RenderRules();
+            if (view == "apps") F<Border>("AppsBanner").Visibility = C.S.Mode == "tun" ? Visibility.Collapsed : Visibility.Visible;
         }
 
         string groupsSig;
