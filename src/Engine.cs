@@ -363,7 +363,9 @@ namespace BrasaVel
             // Covers both failures: timeout (first is the delay) and exit (result false).
             if (first != ready.Task || !ready.Task.Result)
             {
-                try { if (!p.HasExited) p.Kill(); } catch { }
+                // The exit can be reported before the last lines are read; the parameterless wait
+                // lets them arrive in tail.
+                try { if (!p.HasExited) p.Kill(); if (p.WaitForExit(3000)) p.WaitForExit(); } catch { }
                 string why;
                 lock (tail) why = Explain(tail);
                 // On timeout a fixed message replaces the explanation; on exit, the Explain text
