@@ -15,6 +15,7 @@ using System.Linq;
 using System.Net;
 using System.Runtime.InteropServices;
 using System.Security.Principal;
+using System.Text;
 using System.Text.RegularExpressions;
 using Microsoft.Win32;
 
@@ -138,17 +139,35 @@ namespace BrasaVel
         static bool Schtasks(string args) { return Schtasks(args, out _) == 0; }
 
         /// <summary>
-        /// Creating a task with /RL HIGHEST needs elevation. The exe path is quoted inside /TR.
+        /// Creates the task from task XML, which needs elevation for its HighestAvailable run
+        /// level. Parallel lets a run start a new instance while one is up (it then finds the
+        /// mutex and shows the running window); no battery rule and no time limit stop the app.
+        /// schtasks reads the file as UTF-16, as its declaration says.
         /// </summary>
-        static bool Create(string name, string schedule, string args)
+        static bool Create(string name, string triggers, string args)
         {
-            return Schtasks("/Create /TN \"" + name + "\" /TR \"\\\"" + ExePath + "\\\"" + args + "\" " + schedule + " /RL HIGHEST /F");
+            string xml = "<?xml version=\"1.0\" encoding=\"UTF-16\"?>\n"
+                + "<Task version=\"1.2\" xmlns=\"http://schemas.microsoft.com/windows/2004/02/mit/task\">\n"
+                + "  <Triggers>" + triggers + "</Triggers>\n"
+                + "  <Principals><Principal id=\"Author\"><LogonType>InteractiveToken</LogonType><RunLevel>HighestAvailable</RunLevel></Principal></Principals>\n"
+                + "  <Settings>\n    <MultipleInstancesPolicy>Parallel</MultipleInstancesPolicy>\n"
+                + "    <DisallowStartIfOnBatteries>false</DisallowStartIfOnBatteries>\n    <StopIfGoingOnBatteries>false</StopIfGoingOnBatteries>\n"
+                + "    <ExecutionTimeLimit>PT0S</ExecutionTimeLimit>\n  </Settings>\n"
+                + "  <Actions Context=\"Author\"><Exec><Command>" + WebUtility.HtmlEncode(ExePath) + "</Command>"
+                + (args == "" ? "" : "<Arguments>" + WebUtility.HtmlEncode(args) + "</Arguments>") + "</Exec></Actions>\n</Task>\n";
+            string file = Path.GetTempFileName();
+            try
+            {
+                File.WriteAllText(file, xml, Encoding.Unicode);
+                return Schtasks("/Create /TN \"" + name + "\" /XML \"" + file + "\" /F");
+            }
+            finally { File.Delete(file); }
         }
 
         /// <summary>
-        /// A one-time trigger in the past: the task never fires by itself and runs only on RunTask.
+        /// No trigger: the task never fires by itself and runs only on RunTask.
         /// </summary>
-        public static bool RegisterTask() { return Create(TaskName, "/SC ONCE /ST 00:00", ""); }
+        public static bool RegisterTask() { return Create(TaskName, "", ""); }
 
         public static bool RunTask() { return Schtasks("/Run /TN \"" + TaskName + "\""); }
 
@@ -194,7 +213,7 @@ namespace BrasaVel
         /// </summary>
         public static bool SetAutostart(bool on)
         {
-            if (on) return Create(AutoName, "/SC ONLOGON", " --hidden");
+            if (on) return Create(AutoName, "<LogonTrigger><Enabled>true</Enabled></LogonTrigger>", "--hidden");
             return !TaskExists(AutoName) || Schtasks("/Delete /TN \"" + AutoName + "\" /F");
         }
 
