@@ -21,8 +21,7 @@ namespace BrasaVel.Tests
             Directory.CreateDirectory(stage);
             string manifest = Json.Stringify(Json.D("app", "CALVOTOR app", "version", "9.0.0",
                 "files", Json.L(Json.D("p", "CALVOTOR app.exe", "h", new string('a', 64), "s", 1))));
-            File.WriteAllText(Path.Combine(stage, "signed.json"), UpdateServer.SignedByAnotherKey(manifest));
-            File.WriteAllText(Path.Combine(stage, "ready"), manifest);
+            File.WriteAllText(Path.Combine(stage, "signed.json"), UpdateServer.JunkSigned(manifest));
 
             Assert.Equal(Updater.HelperBadSig, App.Main(new[] { "--apply-update", stage }));
             Assert.Equal(1, App.Main(new[] { "--apply-update" }));

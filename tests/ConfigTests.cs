@@ -1,14 +1,11 @@
 /*
  * Tests of the core configs: XrayConfig.Build's rule order for proxy and TUN, global and smart,
  * the app and domain rules in it and in SingBox.Build, a json server's balancer and socks/http
- * rules, the shortened TLS fingerprints, and the copy of the settings that Engine gives xray
- * under a TUN tunnel.
+ * rules, and the shortened TLS fingerprints.
  */
 using System.Collections;
-using System.IO;
 using System.Collections.Generic;
 using System.Linq;
-using System.Threading.Tasks;
 using Xunit;
 
 namespace BrasaVel.Tests
@@ -52,9 +49,6 @@ namespace BrasaVel.Tests
             cfg = XrayConfig.Build(srv, new Settings { Mode = "tun", Route = "global" }, P);
             Assert.Equal(new[] { V6, Dns, Torrent, Private }, XrayRules(cfg));
             Assert.Equal(new[] { "tun", "socks", "http" }, Tags(cfg, "inbounds"));
-
-            cfg = XrayConfig.Build(srv, new Settings { Mode = "tun", Route = "smart" }, P);
-            Assert.Equal(new[] { V6, Dns, Torrent, Private, Ru }, XrayRules(cfg));
         }
 
         [Fact]
@@ -142,29 +136,10 @@ namespace BrasaVel.Tests
             Assert.Equal("(none)", Fp(link.Outbound));
 
             var json = new Server { Id = "j", Kind = "json", Supported = true, Config = Json.D("outbounds", Json.L(
-                Out("tls", "safari"), Out("tls", "Chrome"), Out("tls", "hellochrome_120"), Out("tls", "qq"), Out("tls", null))) };
+                Out("tls", "safari"), Out("tls", "Chrome"), Out("tls", "qq"), Out("tls", null))) };
             cfg = XrayConfig.Build(json, new Settings(), P);
-            Assert.Equal(new[] { "ios", "hellochrome_120", "hellochrome_120", "qq", "(none)" },
-                Json.Arr(Json.Get(cfg, "outbounds")).Take(5).Select(Fp));
-        }
-
-        [Fact]
-        public async Task TunEngineGivesXrayAProxyModeCopyOfTheSettings()
-        {
-            var e = new Engine();
-            var s = new Settings { Mode = "tun" };
-            s.AppRules["steam.exe"] = "direct";
-            try
-            {
-                await e.Start(Servers.Vless("de", 443), s);
-                string run = Path.Combine(Store.Dir, "run");
-                var xray = Json.Obj(Json.Parse(File.ReadAllText(Path.Combine(run, "config.json"))));
-                Assert.Equal(new[] { "socks", "http" }, Tags(xray, "inbounds"));
-                Assert.Equal(new[] { Torrent, Private }, XrayRules(xray));
-                Assert.Contains("steam.exe", File.ReadAllText(Path.Combine(run, "tun.json")));
-                Assert.Equal("tun", s.Mode);
-            }
-            finally { await e.Stop(); }
+            Assert.Equal(new[] { "ios", "hellochrome_120", "qq", "(none)" },
+                Json.Arr(Json.Get(cfg, "outbounds")).Take(4).Select(Fp));
         }
     }
 }

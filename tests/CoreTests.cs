@@ -1,8 +1,9 @@
 /*
  * The core stand-ins as the program runs them: Controller.Connect starts them in proxy and TUN
  * mode, requests through the core's SOCKS and HTTP ports reach the selected server's far end (or
- * the destination, for a domain sent direct), Engine's telemetry reports the connection, a config
- * the core refuses fails Connect with the core's reason, and SelfTest checks a file of links.
+ * the destination, for a domain sent direct), Engine's telemetry reports the connection, a server
+ * switch under TUN keeps the running tunnel, a config the core refuses fails Connect with the
+ * core's reason, and one it accepts connects.
  */
 using System;
 using System.Collections.Generic;
@@ -33,13 +34,6 @@ namespace BrasaVel.Tests
             c.Data.Manual.Add(s);
             c.Data.Selected = s.Id;
             c.S.Mode = mode;
-        }
-
-        /// <summary>A json config whose routing rule names an outbound it does not have.</summary>
-        static Dictionary<string, object> Refused()
-        {
-            return Json.D("outbounds", Json.L(Servers.Vless("x", 1).Outbound),
-                "routing", Json.D("rules", Json.L(Json.D("type", "field", "domain", Json.L("domain:a.test"), "outboundTag", "nowhere"))));
         }
 
         /// <summary>A plain HTTP request for url through the core's HTTP port; the status line of the answer.</summary>
@@ -88,48 +82,55 @@ namespace BrasaVel.Tests
         }
 
         [Fact]
-        public async Task TunModeStartsBothCores()
+        public async Task TunModeRunsTheTunnelAndKeepsItAcrossAServerSwitch()
         {
             using (var far = new LocalHttp())
             {
+                var log = new List<string>();
+                c.Engine.LogAdded += l => { lock (log) log.Add(l.Text); };
                 c.IsAdmin = true;
+                c.S.AppRules["steam.exe"] = "direct";
                 Use(Servers.Vless("far", far.Port), "tun");
                 await c.Connect();
                 Assert.Equal("on", c.Engine.Status);
+                lock (log) Assert.Contains(log, l => l.StartsWith("[туннель] ") && l.Contains("sing-box started"));
+                // xray gets a proxy-mode copy of the settings; the app rules go to the tunnel
+                string run = Path.Combine(Store.Dir, "run");
+                var xray = Json.Obj(Json.Parse(File.ReadAllText(Path.Combine(run, "config.json"))));
+                Assert.Equal(new[] { "socks", "http" }, Json.Arr(Json.Get(xray, "inbounds")).Select(x => Json.Str(x, "tag")));
+                Assert.Contains("steam.exe", File.ReadAllText(Path.Combine(run, "tun.json")));
+                Assert.Equal("tun", c.S.Mode);
                 Assert.True(await Net.SocksHttpDelay(c.Engine.Ports.Socks, "localhost", "/", 5000) >= 0);
                 Assert.Equal(1, far.Hits);
+
+                // another server with the same TUN settings: only xray is restarted
+                var next = Servers.Vless("next", far.Port);
+                c.Data.Manual.Add(next);
+                await c.Select(next);
+                Assert.Equal("on", c.Engine.Status);
+                lock (log)
+                {
+                    Assert.Contains(log, l => l.Contains("next · TUN (туннель уже поднят)"));
+                    Assert.Single(log, l => l.Contains("sing-box started"));
+                }
             }
         }
 
         [Fact]
-        public async Task ConfigTheCoreRefusesFailsConnectWithItsReason()
+        public async Task ConnectFailsWithTheCoresReasonAndRunsWhatTheCoreAccepts()
         {
-            Use(new Server { Id = "bad", Name = "bad", Kind = "json", Supported = true, Config = Refused() }, "proxy");
+            // a REALITY link without pbk: the core refuses its empty public key
+            Use(Links.ParseText("vless://6f1c1a52-0d2c-4a4e-9b1e-2b8f3d2c6a11@127.0.0.1:443?security=reality&sni=a.test#R").Servers.Single(), "proxy");
             var e = await Assert.ThrowsAsync<InvalidOperationException>(() => c.Connect());
-            Assert.Contains("nowhere", e.Message);
+            Assert.Contains("REALITY \"publicKey\"", e.Message);
             Assert.DoesNotContain("Failed to start", e.Message);
             Assert.Equal("off", c.Engine.Status);
             Assert.Equal(e.Message, c.LastError);
-        }
 
-        [Fact]
-        public void SelfTestRunsEveryServerThroughTheCoreTest()
-        {
-            string links = Path.Combine(Store.Dir, "links.txt"), bad = Path.Combine(Store.Dir, "bad.json"), report = Path.Combine(Store.Dir, "report.txt");
-            File.WriteAllText(links, "vless://6f1c1a52-0d2c-4a4e-9b1e-2b8f3d2c6a11@127.0.0.1:443?type=tcp&security=reality&pbk=k&sid=01&sni=a.test#R\n" +
-                                     "trojan://pw@127.0.0.1:443?type=ws&path=%2Fw#T\n");
-            File.WriteAllText(bad, Json.Stringify(Refused()));
-            Environment.SetEnvironmentVariable("AV_SELFTEST_OUT", report);
-            try
-            {
-                Assert.Equal(0, SelfTest.Run(new[] { links }));
-                Assert.Contains("прокси 2/2, TUN 2/2", File.ReadAllText(report));
-                Assert.Equal(1, SelfTest.Run(new[] { bad }));
-                var text = File.ReadAllText(report);
-                Assert.Contains("прокси 0/1, TUN 0/1", text);
-                Assert.Contains("outbound tag not found: nowhere", text);
-            }
-            finally { Environment.SetEnvironmentVariable("AV_SELFTEST_OUT", null); }
+            // a subscription's json config whose rules name an api inbound and outbound it lacks
+            Use(Links.ParseText(LinksTests.ApiJson).Servers.Single(), "proxy");
+            await c.Connect();
+            Assert.Equal("on", c.Engine.Status);
         }
     }
 }

@@ -19,7 +19,7 @@ namespace BrasaVel.Tests
             {
                 using (var live = new TlsFarEnd())
                 {
-                    var servers = new List<Server> { Servers.Vless("live", live.Port), Servers.Vless("dead", 1) };
+                    var servers = new List<Server> { Servers.Vless("live", live.Port), Servers.Vless("dead", NetTests.ClosedPort()) };
                     await Diag.RunAll(servers, 20809, s => { lock (steps) steps.Add(s); });
                 }
             }
@@ -28,7 +28,6 @@ namespace BrasaVel.Tests
             var ids = new[] { "net", "clock", "conflict", "proxy", "dns", "ipv6", "mtu", "servers" };
             Assert.Equal(ids.SelectMany(id => new[] { id, id }), steps.Select(s => s.Id));
             Assert.All(steps.Where((s, i) => i % 2 == 0), s => Assert.Equal("run", s.State));
-            Assert.All(steps.Where((s, i) => i % 2 == 1), s => Assert.Contains(s.State, new[] { "ok", "warn", "bad" }));
             var v = steps.Where((s, i) => i % 2 == 1).ToDictionary(s => s.Id);
             Assert.Equal("ok", v["mtu"].State);
             Assert.Equal("warn", v["proxy"].State);

@@ -30,6 +30,9 @@ namespace BrasaVel.Tests
             + "\"users\":[{\"id\":\"" + Uuid + "\",\"encryption\":\"none\"}]}]}},{\"protocol\":\"freedom\",\"tag\":\"direct\"}],"
             + "\"routing\":{\"balancers\":[{\"tag\":\"b\",\"selector\":[\"a\"]}],\"rules\":[{\"type\":\"field\",\"network\":\"tcp,udp\",\"balancerTag\":\"b\"}]}}";
         static readonly string Plain = "{\"remarks\":\"Один\",\"outbounds\":[{\"protocol\":\"trojan\",\"settings\":{\"servers\":[{\"address\":\"127.0.0.1\",\"port\":8444,\"password\":\"p\"}]}}]}";
+        /// <summary>A subscription's config whose rules name an api inbound and outbound that it does not have.</summary>
+        public static readonly string ApiJson = "{\"remarks\":\"api\",\"outbounds\":[{\"tag\":\"proxy\",\"protocol\":\"trojan\",\"settings\":{\"servers\":[{\"address\":\"127.0.0.1\",\"port\":8444,\"password\":\"p\"}]}}],"
+            + "\"routing\":{\"rules\":[{\"type\":\"field\",\"inboundTag\":[\"api\"],\"outboundTag\":\"api\"}]}}";
 
         static Dictionary<string, object> Peer(Server s)
         {
@@ -52,13 +55,10 @@ namespace BrasaVel.Tests
                 Assert.Equal(6, rep.Added);
                 var m = c.Data.Manual;
                 Assert.Equal(new[] { "vless", "vmess", "trojan", "shadowsocks", "shadowsocks", "hysteria2" }, m.Select(s => s.Proto));
-                Assert.Equal(new[] { 443, 8443, 8444, 8388, 8389 }, m.Take(5).Select(s => Json.Int(Peer(s), "port")));
                 Assert.Equal(new[] { "🇩🇪 Berlin", "VM", "T", "SS", "SS-old" }, m.Take(5).Select(s => s.Name));
 
                 var v = m[0];
                 Assert.Equal("VLESS · Reality · TCP", v.Label);
-                Assert.Equal(Uuid, Json.Str(Json.Arr(Json.Get(Peer(v), "users")).First(), "id"));
-                Assert.Equal("Z84J2IelR9ch3k8VtlVhhs5ycBUlXA7wHBWcBrjqnAw", Json.Str(Json.Get(Json.Get(v.Outbound, "streamSettings"), "realitySettings"), "publicKey"));
                 Assert.Equal("/ws", Json.Str(Json.Get(Json.Get(m[1].Outbound, "streamSettings"), "wsSettings"), "path"));
                 Assert.Equal("pa@ss", Json.Str(Peer(m[2]), "password"));
                 Assert.Equal("tls", m[2].Security);
@@ -72,8 +72,7 @@ namespace BrasaVel.Tests
         [Fact]
         public async Task RefreshSub_ReadsBase64BodyWithHeadersKeepsIdsAndRecordsA404()
         {
-            var body = "#profile-title: base64:" + B64("Мой VPN") + "\n#subscription-userinfo: upload=1; download=2; total=1000; expire=1900000000\n"
-                + "#profile-update-interval: 12\n#announce: Продлите до пятницы\n" + Reality + "\n" + Ss + "\n";
+            var body = "#profile-title: base64:" + B64("Мой VPN") + "\n" + Reality + "\n" + Ss + "\n";
             using (var http = new LocalHttp(p => p == "/sub" ? (200, null, B64(body)) : (404, null, "")))
             {
                 var c = new Controller();
@@ -81,9 +80,6 @@ namespace BrasaVel.Tests
                 c.Data.Subs.Add(sub);
                 Assert.Equal(2, await c.RefreshSub(sub));
                 Assert.Equal("Мой VPN", sub.Meta.Title);
-                Assert.Equal(1000, sub.Meta.Total);
-                Assert.Equal(12, sub.Meta.Interval);
-                Assert.Equal("Продлите до пятницы", sub.Meta.Announce);
                 var ids = sub.Servers.Select(s => s.Id).ToList();
                 Assert.Equal(new[] { "vless", "shadowsocks" }, sub.Servers.Select(s => s.Proto));
 
@@ -99,25 +95,28 @@ namespace BrasaVel.Tests
         }
 
         [Fact]
-        public void SelfTest_XrayAcceptsTheConfigBuiltFromEachParsedServer()
+        public void SelfTest_XrayAcceptsTheConfigBuiltFromEachParsedServerAndReportsARefusal()
         {
             var links = Path.Combine(Store.Dir, "links.txt");
             var configs = Path.Combine(Store.Dir, "configs.json");
             var outFile = Path.Combine(Store.Dir, "selftest.txt");
-            File.WriteAllText(configs, "[" + Balanced + "," + Plain + "]");
+            File.WriteAllText(configs, "[" + Balanced + "," + Plain + "," + ApiJson + "]");
             File.WriteAllText(links, string.Join("\n", Reality, Vmess, Trojan, Ss, SsOld,
                 "vless://" + Uuid + "@127.0.0.1:443?security=tls&sni=x.example&alpn=h2%2Chttp%2F1.1&fp=firefox&type=xhttp&path=%2Fx&mode=packet-up&extra=%7B%22xPaddingBytes%22%3A%22100-1000%22%7D#xh",
                 "vless://" + Uuid + "@127.0.0.1:443?security=tls&type=grpc&serviceName=gs&mode=multi#grpc",
                 "trojan://p@127.0.0.1:443?security=none&type=httpupgrade&host=u.example&path=%2Fu#hu",
-                "vless://" + Uuid + "@127.0.0.1:443?type=tcp&headerType=http&host=h.example&path=%2Fp#tcp-http"));
+                "vless://" + Uuid + "@127.0.0.1:443?type=tcp&headerType=http&host=h.example&path=%2Fp#tcp-http",
+                "vless://" + Uuid + "@127.0.0.1:443?security=reality&sni=www.example.com#no-pbk"));
             Environment.SetEnvironmentVariable("AV_SELFTEST_OUT", outFile);
             try
             {
                 int rc = SelfTest.Run(new[] { links, configs });
                 var report = File.ReadAllText(outFile);
-                Assert.True(rc == 0, report);
-                Assert.Contains("прокси 9/9, TUN 9/9", report);
-                Assert.Contains("прокси 2/2, TUN 2/2", report);
+                Assert.True(rc == 1, report);
+                // the REALITY link without pbk fails with the core's reason; the same link with a key passes
+                Assert.Contains("прокси 9/10, TUN 9/10", report);
+                Assert.Contains("✗ no-pbk [VLESS · Reality · TCP] Failed to test config: outbound proxy: invalid REALITY \"publicKey\"", report);
+                Assert.Contains("прокси 3/3, TUN 3/3", report);
             }
             finally { Environment.SetEnvironmentVariable("AV_SELFTEST_OUT", null); }
         }

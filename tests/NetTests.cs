@@ -1,5 +1,5 @@
 /*
- * Net and TlsPinger as the controller uses them: pings through a tester core and by TLS, the
+ * Net and TlsPinger as the controller uses them: pings through a tester core and by TLS or TCP, the
  * speed race, the watchdog's failover, and the port choice. Live servers are local far ends, dead
  * ones a closed port; the core is the xray stand-in.
  */
@@ -8,6 +8,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
@@ -24,7 +25,7 @@ namespace BrasaVel.Tests
             await t;
         }
 
-        static int ClosedPort()
+        internal static int ClosedPort()
         {
             var l = new TcpListener(IPAddress.Loopback, 0);
             l.Start();
@@ -65,24 +66,24 @@ namespace BrasaVel.Tests
                 // failures are stored only by the retry pass
                 Assert.Equal(-1, C.Data.Pings[dead.Id].Ms);
                 Assert.Equal(-1, C.Data.Pings[bare.Id].Ms);
-                Assert.Equal(new[] { "t-bare", "t-dead", "t-json", "t-live" }, seen.OrderBy(x => x));
+                Assert.Equal(new[] { bare.Id, dead.Id, "t-json", live.Id }.OrderBy(x => x), seen.OrderBy(x => x));
                 Assert.Equal("cp.cloudflare.com", far.LastHost);
             }
         }
 
         [Fact]
-        public async Task TlsPingStoresLiveAndDead()
+        public async Task TcpPingTimesTheHandshakeOfATlsServerAndTheConnectOfOneWithout()
         {
             using (var tls = new TlsFarEnd())
             using (var plain = new SlowRelay(ClosedPort(), 0))
             {
                 var C = new Controller();
-                var live = Servers.Vless("live", tls.Port);
-                live.Outbound["streamSettings"] = Json.D("network", "tcp", "security", "reality", "realitySettings", Json.D("serverName", "www.example.com"));
-                var dead = Servers.Vless("dead", ClosedPort());
+                var live = Servers.Vless("live", tls.Port, "security=tls&sni=www.example.com");
+                var dead = Servers.Vless("dead", ClosedPort(), "security=tls");
                 // the port accepts, then closes without a TLS handshake
-                var noTls = Servers.Vless("plain", plain.Port);
-                C.Data.Manual.AddRange(new[] { live, dead, noTls, JsonAt("json", tls.Port) });
+                var noHandshake = Servers.Vless("plain", plain.Port, "security=tls");
+                var ss = Links.ParseText("ss://" + Convert.ToBase64String(Encoding.UTF8.GetBytes("aes-256-gcm:pw")) + "@127.0.0.1:" + plain.Port + "#ss").Servers.Single();
+                C.Data.Manual.AddRange(new[] { live, dead, noHandshake, ss, JsonAt("json", tls.Port) });
 
                 await Within(C.Ping(null, "tcp"), 30000);
 
@@ -91,7 +92,9 @@ namespace BrasaVel.Tests
                 // a json server is measured at its main outbound's server
                 Assert.True(C.Data.Pings["t-json"].Ms >= 0);
                 Assert.Equal(-1, C.Data.Pings[dead.Id].Ms);
-                Assert.Equal(-1, C.Data.Pings[noTls.Id].Ms);
+                Assert.Equal(-1, C.Data.Pings[noHandshake.Id].Ms);
+                // shadowsocks has no TLS: its plain TCP connect is timed
+                Assert.True(C.Data.Pings[ss.Id].Ms >= 0);
             }
         }
 
@@ -103,9 +106,9 @@ namespace BrasaVel.Tests
             {
                 var C = new Controller();
                 C.S.Mode = "proxy";
-                var slow = Servers.Vless("slow", relay.Port);
-                var fast = Servers.Vless("fast", tls.Port);
-                C.Data.Manual.AddRange(new[] { Servers.Vless("dead", ClosedPort()), slow, fast });
+                var slow = Servers.Vless("slow", relay.Port, "security=tls");
+                var fast = Servers.Vless("fast", tls.Port, "security=tls");
+                C.Data.Manual.AddRange(new[] { Servers.Vless("dead", ClosedPort(), "security=tls"), slow, fast });
                 try
                 {
                     await Within(C.Fastest(null), 30000);

@@ -5,8 +5,11 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
+using System.Xml.Linq;
 using BrasaVel;
 using Xunit;
 
@@ -38,8 +41,9 @@ namespace BrasaVel.Tests
         {
             var c = new Controller { IsAdmin = true };
             made.Add(c);
-            c.Data.Manual.Add(Servers.Vless("far", farPort));
-            c.Data.Selected = "t-far";
+            var far = Servers.Vless("far", farPort);
+            c.Data.Manual.Add(far);
+            c.Data.Selected = far.Id;
             c.S.Mode = mode;
             return c;
         }
@@ -81,14 +85,25 @@ namespace BrasaVel.Tests
                 }
         }
 
+        /// <summary>One element's text in the task's XML, as schtasks gives it back.</summary>
+        static string TaskXml(string task, string element)
+        {
+            using (var p = Process.Start(new ProcessStartInfo("schtasks.exe", "/Query /TN \"" + task + "\" /XML") { UseShellExecute = false, RedirectStandardOutput = true }))
+                return XDocument.Parse(p.StandardOutput.ReadToEnd()).Descendants().Single(e => e.Name.LocalName == element).Value;
+        }
+
         [Fact]
         public void RegisterTasksAndAutostart()
         {
             Assert.Equal(0, App.Main(new[] { "--register-tasks" }));
             Assert.Equal(Sys.ExePath, Sys.TaskTarget("CALVOTOR app"));
+            // a run starts a new instance beside a running one, on battery too, with no time limit
+            Assert.Equal(new[] { "Parallel", "false", "false", "PT0S" }, new[] { "MultipleInstancesPolicy", "DisallowStartIfOnBatteries",
+                "StopIfGoingOnBatteries", "ExecutionTimeLimit" }.Select(e => TaskXml("CALVOTOR app", e)));
 
             Assert.True(Sys.SetAutostart(true));
             Assert.Equal(Sys.ExePath, Sys.TaskTarget("CALVOTOR app autostart"));
+            Assert.Equal("--hidden", TaskXml("CALVOTOR app autostart", "Arguments"));
             Assert.True(Sys.SetAutostart(false));
             Assert.False(Sys.TaskExists("CALVOTOR app autostart"));
         }

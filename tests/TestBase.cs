@@ -7,6 +7,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
@@ -99,9 +100,7 @@ namespace BrasaVel.Tests
                 if (parts.Length < 2) return;
                 foreach (var h in lines) if (h.StartsWith("Host:", StringComparison.OrdinalIgnoreCase)) LastHost = h.Substring(5).Trim();
                 Interlocked.Increment(ref Hits);
-                // a proxy's plain request carries the whole URL; the path is what follows the host
-                string path = parts[1].StartsWith("http") ? new Uri(parts[1]).PathAndQuery : parts[1];
-                var (status, headers, body) = handle(path);
+                var (status, headers, body) = handle(parts[1]);
                 var data = body as byte[] ?? Encoding.UTF8.GetBytes((string)body ?? "");
                 var resp = new StringBuilder("HTTP/1.1 " + status + " X\r\nContent-Length: " + data.Length + "\r\nConnection: close\r\n");
                 if (headers != null) foreach (var kv in headers) resp.Append(kv.Key + ": " + kv.Value + "\r\n");
@@ -170,20 +169,12 @@ namespace BrasaVel.Tests
     public static class Servers
     {
         /// <summary>
-        /// A vless key at 127.0.0.1:port, as the parser makes it, for tests that need a server
-        /// without parsing one.
+        /// A vless key at 127.0.0.1:port, read by Links.ParseText from its link; the query sets
+        /// its security (none by default).
         /// </summary>
-        public static Server Vless(string name, int port)
+        public static Server Vless(string name, int port, string query = "security=none")
         {
-            return new Server
-            {
-                Id = "t-" + name, Name = name, Kind = "link", Proto = "vless", Security = "none", Network = "tcp",
-                Address = "127.0.0.1", Port = port, Supported = true, Label = "VLESS · TCP", Raw = "vless://test@127.0.0.1:" + port,
-                Outbound = Json.D("protocol", "vless",
-                    "settings", Json.D("vnext", Json.L(Json.D("address", "127.0.0.1", "port", port,
-                        "users", Json.L(Json.D("id", "6f1c1a52-0d2c-4a4e-9b1e-2b8f3d2c6a11", "encryption", "none"))))),
-                    "streamSettings", Json.D("network", "tcp", "security", "none"))
-            };
+            return Links.ParseText("vless://6f1c1a52-0d2c-4a4e-9b1e-2b8f3d2c6a11@127.0.0.1:" + port + "?" + query + "#" + name).Servers.Single();
         }
     }
 }

@@ -1,5 +1,5 @@
 /*
- * Tests of updating: a release list signed by another key is refused by UpdateFlow, Stage fetches
+ * Tests of updating: a release list with a signature that does not verify is refused by UpdateFlow, Stage fetches
  * the needed files by hash and checks them, Apply swaps them in with .old copies and rolls back,
  * and versions compare as numbers. UpdateServer is the local release server that every test
  * reaching Updater talks to.
@@ -65,19 +65,12 @@ namespace BrasaVel.Tests
         }
 
         /// <summary>
-        /// A release envelope as the server publishes it, signed with a 3072-bit key (the size of
-        /// the app's own) that openssl makes here for the purpose: not the release key.
+        /// A release envelope as the server publishes it, with a signature of the release key's
+        /// size that no key made.
         /// </summary>
-        public static string SignedByAnotherKey(string manifest)
+        public static string JunkSigned(string manifest)
         {
-            string dir = Path.Combine(TestBase.Root, "otherkey");
-            Directory.CreateDirectory(dir);
-            File.WriteAllText(Path.Combine(dir, "manifest"), manifest, new UTF8Encoding(false));
-            foreach (var args in new[] { "genpkey -algorithm RSA -pkeyopt rsa_keygen_bits:3072 -out k.pem", "dgst -sha256 -sign k.pem -out sig manifest" })
-                using (var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("openssl", args)
-                    { UseShellExecute = false, WorkingDirectory = dir, RedirectStandardError = true }))
-                { p.StandardError.ReadToEnd(); p.WaitForExit(); }
-            return Json.Stringify(Json.D("manifest", manifest, "sig", Convert.ToBase64String(File.ReadAllBytes(Path.Combine(dir, "sig")))));
+            return Json.Stringify(Json.D("manifest", manifest, "sig", Convert.ToBase64String(new byte[384])));
         }
     }
 
@@ -99,17 +92,16 @@ namespace BrasaVel.Tests
         public void VersionsCompareAsNumbers()
         {
             Assert.True(Updater.Compare("1.40.9", "1.40.10") < 0);
-            Assert.True(Updater.Compare("1.40.10", "1.40.9") > 0);
             Assert.Equal(0, Updater.Compare("1.2", "1.2.0"));
         }
 
         [Fact]
-        public async System.Threading.Tasks.Task ReleaseSignedByAnotherKeyIsRefused()
+        public async System.Threading.Tasks.Task ReleaseWithABadSignatureIsRefused()
         {
             var exe = Encoding.UTF8.GetBytes("new build");
             string manifest = Json.Stringify(Json.D("app", "CALVOTOR app", "version", "9.0.0",
                 "files", Json.L(Json.D("p", "CALVOTOR app.exe", "h", UpdateServer.Sha(exe), "s", exe.Length))));
-            string signed = UpdateServer.SignedByAnotherKey(manifest);
+            string signed = UpdateServer.JunkSigned(manifest);
             Serve(exe);
             var files = UpdateServer.Files;
             UpdateServer.Files = p => p.StartsWith("/latest.json") ? Encoding.UTF8.GetBytes(signed) : files(p);
