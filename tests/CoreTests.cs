@@ -19,9 +19,10 @@ namespace BrasaVel.Tests
 {
     public class CoreTests : TestBase
     {
-        readonly Controller c = new Controller();
+        readonly Controller c;
 
-        public CoreTests() { Environment.SetEnvironmentVariable("AV_TEST_NOSYSPROXY", "1"); }
+        // made after TestBase has emptied the data folder, so no earlier test's state.json is loaded
+        public CoreTests() { Environment.SetEnvironmentVariable("AV_TEST_NOSYSPROXY", "1"); c = new Controller(); }
 
         public override void Dispose()
         {
