@@ -490,6 +490,7 @@ namespace BrasaVel {
                         // Splitting on newlines and taking the last eight lines keeps their
                         // original order through the double Reverse.
                         if (log != "") P("  журнал " + (p == xray ? "ядра" : "sing-box") + ":\n    " + string.Join("\n    ", log.Split('\n').Reverse().Take(8).Reverse()));
+                        logs.Remove(p); p.Dispose();
                     }
                 }
             }

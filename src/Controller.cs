@@ -195,7 +195,7 @@ namespace BrasaVel {
       var parts = (b.Query ?? "").TrimStart('?').Split('&').Where(p => p != "" && !p.StartsWith("fmt=")).ToList();
       if (format == "json") parts.Add("fmt=json");
       b.Query = string.Join("&", parts);
-      return b.Uri.ToString();
+      return b.Uri.AbsoluteUri;
     }
 
     private async Task<int> RefreshInner(Sub sub) {
@@ -269,7 +269,7 @@ namespace BrasaVel {
       Data.Subs.Add(sub);
       try { await RefreshInner(sub); }
       catch { Data.Subs.Remove(sub); Store.Save(false); Notify(); throw; }
-      if (Data.Selected == null) Data.Selected = sub.Servers.FirstOrDefault(s => s.Supported)?.Id;
+      if (Data.Selected == null) { Data.Selected = sub.Servers.FirstOrDefault(s => s.Supported)?.Id; Store.Save(false); Notify(); }
       return sub;
     }
 

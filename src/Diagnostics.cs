@@ -71,7 +71,7 @@ namespace BrasaVel
             {
                 // An HTTP error status still proves the host was reached, so it counts as success
                 // and its Date header is used too.
-                if (DateTime.TryParse(r.Headers["Date"], out DateTime d)) serverDate = d.ToUniversalTime();
+                using (r) if (DateTime.TryParse(r.Headers["Date"], out DateTime d)) serverDate = d.ToUniversalTime();
                 return Step("ok", "ya.ru без VPN отвечает за " + sw.ElapsedMilliseconds + " мс");
             }
             catch
@@ -173,13 +173,15 @@ namespace BrasaVel
 
         static DiagStep Ipv6()
         {
-            // Only global IPv6 addresses count; loopback adapters, link-local and site-local
-            // addresses are ignored. Both outcomes are "ok" and only the text differs.
+            // Only global IPv6 addresses count; loopback adapters, link-local, site-local,
+            // unique-local (fc00::/7) and Teredo addresses are ignored. Both outcomes are "ok" and
+            // only the text differs.
             var any = NetworkInterface.GetAllNetworkInterfaces()
                 .Where(n => n.OperationalStatus == OperationalStatus.Up && n.NetworkInterfaceType != NetworkInterfaceType.Loopback)
                 .SelectMany(n => n.GetIPProperties().UnicastAddresses)
                 .Any(u => u.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6
-                          && !u.Address.IsIPv6LinkLocal && !u.Address.IsIPv6SiteLocal);
+                          && !u.Address.IsIPv6LinkLocal && !u.Address.IsIPv6SiteLocal
+                          && !u.Address.IsIPv6Teredo && (u.Address.GetAddressBytes()[0] & 0xFE) != 0xFC);
             if (!any) return Step("ok", "IPv6 у провайдера нет — утекать нечему");
             return Step("ok", "IPv6 есть. В режиме TUN мы его закрываем — мимо туннеля не утечёт");
         }

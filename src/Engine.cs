@@ -374,6 +374,7 @@ namespace BrasaVel
                     why = what == "туннель"
                         ? "туннель не поднялся за " + (limitMs / 1000) + " с. Чаще всего мешает другой VPN со своим туннелем (Happ и т.п.) — закройте его или подключитесь через системный прокси"
                         : what + " не запустилось за " + (limitMs / 1000) + " с" + (tail.Count > 0 ? ": " + why : "");
+                p.Dispose();
                 throw new InvalidOperationException(why);
             }
             return p;

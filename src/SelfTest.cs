@@ -67,73 +67,81 @@ namespace BrasaVel
             Directory.CreateDirectory(tmp);
             var ports = new Ports { Socks = 20808, Http = 20809, Metrics = 20810 };
             int failedTotal = 0;
-            foreach (var src in sources)
+            try
             {
-                ParseResult r;
-                SubMeta meta;
-                string label = src;
-                if (Regex.IsMatch(src, "^https?://"))
+                foreach (var src in sources)
                 {
-                    var f = Subs.Fetch(src, "CALVOTOR-VPN-app-selftest/2.0", null);
-                    r = f.Parsed; meta = f.Meta; label = meta.Title;
-                }
-                else { r = Links.ParseText(File.ReadAllText(src, Encoding.UTF8), 0); meta = Subs.ReadMeta(null, r); label = Path.GetFileName(src); }
-                // Example: two vless and one trojan servers of kind K print "K:vless=2
-                // K:trojan=1".
-                var counts = r.Servers.GroupBy(s => s.Kind + ":" + s.Proto).Select(g => g.Key + "=" + g.Count());
-                P(""); P("== " + label);
-                P("   серверов: " + r.Servers.Count + "  " + string.Join(" ", counts) + "  ошибок разбора: " + r.Errors.Count);
-                if (meta.Expire > 0) P("   срок до: " + DateTimeOffset.FromUnixTimeSeconds(meta.Expire).ToString("yyyy-MM-dd"));
-                if (meta.Announce != "") P("   объявление: " + (meta.Announce.Length > 70 ? meta.Announce.Substring(0, 70) : meta.Announce));
-                foreach (var err in r.Errors) P("   ✗ разбор: " + err.Value + " — " + err.Key);
-                // Only servers marked Supported are tested; the rest are counted but not run.
-                var servers = r.Servers.Where(s => s.Supported).ToList();
-                if (servers.Count < r.Servers.Count) P("   не запускаются (объявления/неподдерживаемые): " + (r.Servers.Count - servers.Count));
-                int okProxy = 0, okTun = 0;
-                // One fixed rule set (an app sent direct, an app sent via vpn, a direct domain)
-                // gives smart routing some rules to build.
-                var settings = new Settings { AppRules = new Dictionary<string, string> { ["steam.exe"] = "direct", ["Telegram.exe"] = "vpn" },
-                                              DomainRules = new Dictionary<string, string> { ["example.org"] = "direct" } };
-                var failures = new List<string>();
-                Parallel.ForEach(servers.Select((s, i) => new { s, i }), new ParallelOptions { MaxDegreeOfParallelism = 6 }, x =>
-                {
-                    var res = new List<(bool ok, string e)>();
-                    foreach (var mode in new[] { "proxy", "tun" })
-                        foreach (var route in new[] { "global", "smart" })
-                        {
-                            var set = Json.Parse<Settings>(Json.Stringify(settings)); // deep copy, modes don't influence each other
-                            set.Mode = mode; set.Route = route;
-                            // Example: server index 3 in tun/smart writes 3-tun-smart.json. The
-                            // index keeps file names distinct even when servers share a name.
-                            var f = Path.Combine(tmp, x.i + "-" + mode + "-" + route + ".json");
-                            File.WriteAllText(f, Json.Stringify(XrayConfig.Build(x.s, set, ports, "none")));
-                            var t = XrayTest(f);
-                            if (mode == "tun" && !t.ok && Regex.IsMatch(t.err, "Access is denied|Отказано в доступе|device installation mutex|private namespace"))
-                                t = (true, ""); // without admin rights the TUN device can't be opened; the config itself is counted as valid
-                            res.Add(t);
-                        }
-                    // res follows the loop order, so entries 0–1 are proxy global/smart and 2–3
-                    // are tun global/smart. A mode passes only if both of its routes pass.
-                    bool proxyOk = res[0].ok && res[1].ok, tunOk = res[2].ok && res[3].ok;
-                    // The lock also guards the two counters, which are incremented from up to six
-                    // threads.
-                    lock (failures)
+                    ParseResult r;
+                    SubMeta meta;
+                    string label = src;
+                    if (Regex.IsMatch(src, "^https?://"))
                     {
-                        if (proxyOk) okProxy++;
-                        if (tunOk) okTun++;
-                        if (!proxyOk || !tunOk)
-                            failures.Add(x.s.Name + " [" + x.s.Label + "] " + string.Join(" / ", res.Where(z => !z.ok).Select(z => z.e)));
+                        var f = Subs.Fetch(src, "CALVOTOR-VPN-app-selftest/2.0", null);
+                        r = f.Parsed; meta = f.Meta; label = meta.Title;
                     }
-                });
-                P("   xray -test (каждый в «всё через VPN» и «умном»): прокси " + okProxy + "/" + servers.Count
-                  + ", TUN " + okTun + "/" + servers.Count);
-                // failedTotal counts servers, not configs, so a server failing both modes adds
-                // one.
-                foreach (var fl in failures) { failedTotal++; P("   ✗ " + fl); }
+                    else { r = Links.ParseText(File.ReadAllText(src, Encoding.UTF8), 0); meta = Subs.ReadMeta(null, r); label = Path.GetFileName(src); }
+                    // Example: two vless and one trojan servers of kind K print "K:vless=2
+                    // K:trojan=1".
+                    var counts = r.Servers.GroupBy(s => s.Kind + ":" + s.Proto).Select(g => g.Key + "=" + g.Count());
+                    P(""); P("== " + label);
+                    P("   серверов: " + r.Servers.Count + "  " + string.Join(" ", counts) + "  ошибок разбора: " + r.Errors.Count);
+                    if (meta.Expire > 0) P("   срок до: " + DateTimeOffset.FromUnixTimeSeconds(meta.Expire).ToString("yyyy-MM-dd"));
+                    if (meta.Announce != "") P("   объявление: " + (meta.Announce.Length > 70 ? meta.Announce.Substring(0, 70) : meta.Announce));
+                    foreach (var err in r.Errors) P("   ✗ разбор: " + err.Value + " — " + err.Key);
+                    // Only servers marked Supported are tested; the rest are counted but not run.
+                    var servers = r.Servers.Where(s => s.Supported).ToList();
+                    if (servers.Count < r.Servers.Count) P("   не запускаются (объявления/неподдерживаемые): " + (r.Servers.Count - servers.Count));
+                    int okProxy = 0, okTun = 0;
+                    // One fixed rule set (an app sent direct, an app sent via vpn, a direct domain)
+                    // gives smart routing some rules to build.
+                    var settings = new Settings { AppRules = new Dictionary<string, string> { ["steam.exe"] = "direct", ["Telegram.exe"] = "vpn" },
+                                                  DomainRules = new Dictionary<string, string> { ["example.org"] = "direct" } };
+                    var failures = new List<string>();
+                    Parallel.ForEach(servers.Select((s, i) => new { s, i }), new ParallelOptions { MaxDegreeOfParallelism = 6 }, x =>
+                    {
+                        var res = new List<(bool ok, string e)>();
+                        foreach (var mode in new[] { "proxy", "tun" })
+                            foreach (var route in new[] { "global", "smart" })
+                            {
+                                var set = Json.Parse<Settings>(Json.Stringify(settings)); // deep copy, modes don't influence each other
+                                set.Mode = mode; set.Route = route;
+                                // Example: server index 3 in tun/smart writes 3-tun-smart.json. The
+                                // index keeps file names distinct even when servers share a name.
+                                var f = Path.Combine(tmp, x.i + "-" + mode + "-" + route + ".json");
+                                File.WriteAllText(f, Json.Stringify(XrayConfig.Build(x.s, set, ports, "none")));
+                                var t = XrayTest(f);
+                                if (mode == "tun" && !t.ok && Regex.IsMatch(t.err, "Access is denied|Отказано в доступе|device installation mutex|private namespace"))
+                                    t = (true, ""); // without admin rights the TUN device can't be opened; the config itself is counted as valid
+                                res.Add(t);
+                            }
+                        // res follows the loop order, so entries 0–1 are proxy global/smart and 2–3
+                        // are tun global/smart. A mode passes only if both of its routes pass.
+                        bool proxyOk = res[0].ok && res[1].ok, tunOk = res[2].ok && res[3].ok;
+                        // The lock also guards the two counters, which are incremented from up to six
+                        // threads.
+                        lock (failures)
+                        {
+                            if (proxyOk) okProxy++;
+                            if (tunOk) okTun++;
+                            if (!proxyOk || !tunOk)
+                                failures.Add(x.s.Name + " [" + x.s.Label + "] " + string.Join(" / ", res.Where(z => !z.ok).Select(z => z.e)));
+                        }
+                    });
+                    P("   xray -test (каждый в «всё через VPN» и «умном»): прокси " + okProxy + "/" + servers.Count
+                      + ", TUN " + okTun + "/" + servers.Count);
+                    // failedTotal counts servers, not configs, so a server failing both modes adds
+                    // one.
+                    foreach (var fl in failures) { failedTotal++; P("   ✗ " + fl); }
+                }
+                P(failedTotal > 0 ? "\nПРОВАЛ: " + failedTotal : "\nВСЁ ЗЕЛЁНОЕ");
             }
-            try { Directory.Delete(tmp, true); } catch { }
-            P(failedTotal > 0 ? "\nПРОВАЛ: " + failedTotal : "\nВСЁ ЗЕЛЁНОЕ");
-            fileOut?.Dispose();
+            finally
+            {
+                // A failed fetch, a missing file or a config that cannot be built still removes
+                // the temp folder and closes the output file.
+                try { Directory.Delete(tmp, true); } catch { }
+                fileOut?.Dispose();
+            }
             // Returns 1 if any server failed in any source, and 0 otherwise, including when no
             // servers were found.
             return failedTotal > 0 ? 1 : 0;

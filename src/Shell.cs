@@ -415,11 +415,13 @@ namespace BrasaVel
 
         /// <summary>
         /// Restarts the animations and rereads all state, since OnTraffic skipped label updates
-        /// while the window was hidden or minimized.
+        /// while the window was hidden or minimized. Clearing shownStatus lets RenderStatus restart
+        /// the pulse and halo that StopRings cleared.
         /// </summary>
         public void Wake()
         {
             StartRings();
+            shownStatus = null;
             RenderAll();
         }
 
@@ -859,9 +861,12 @@ namespace BrasaVel
                 RenderHome();
                 return;
             }
-            await Do(() => C.SetSettings(x => x.Mode = mode));
-            Toast(mode == "tun" ? "TUN: весь компьютер идёт через ядро — игры, Telegram, всё."
-                : "Системный прокси: браузеры и программы, которые его слушают.", "ok");
+            await Do(async () =>
+            {
+                await C.SetSettings(x => x.Mode = mode);
+                Toast(mode == "tun" ? "TUN: весь компьютер идёт через ядро — игры, Telegram, всё."
+                    : "Системный прокси: браузеры и программы, которые его слушают.", "ok");
+            });
         }
 
         /// <summary>
@@ -880,7 +885,8 @@ namespace BrasaVel
             if (how == "tg")
             {
                 // Есть ли Telegram, проверяем по зарегистрированному протоколу tg:.
-                bool hasTg = Registry.ClassesRoot.OpenSubKey(@"tg\shell\open\command") != null;
+                bool hasTg;
+                using (var k = Registry.ClassesRoot.OpenSubKey(@"tg\shell\open\command")) hasTg = k != null;
                 // If the tg: handler is missing or the launch fails, the same username opens as a
                 // web link instead.
                 if (hasTg && OpenExternal("tg://resolve?domain=" + username))
@@ -1741,18 +1747,21 @@ namespace BrasaVel
         /// </summary>
         async Task ApplyPreset(Func<AppVm, string> pick)
         {
-            await Do(() => C.SetSettings(st =>
+            await Do(async () =>
             {
-                foreach (var a in allApps)
+                await C.SetSettings(st =>
                 {
-                    var r = pick(a);
-                    if (r == null) continue;
-                    a.Route = r;
-                    if (r == "auto") st.AppRules.Remove(a.Exe);
-                    else st.AppRules[a.Exe] = r;
-                }
-            }));
-            Toast("Готово. Правило уже действует.", "ok");
+                    foreach (var a in allApps)
+                    {
+                        var r = pick(a);
+                        if (r == null) continue;
+                        a.Route = r;
+                        if (r == "auto") st.AppRules.Remove(a.Exe);
+                        else st.AppRules[a.Exe] = r;
+                    }
+                });
+                Toast("Готово. Правило уже действует.", "ok");
+            });
         }
 
         /// <summary>

@@ -111,8 +111,9 @@ namespace BrasaVel
         {
             if (now) { Write(); return; }
             // Each call cancels the pending timer, so bursts collapse into one write; calls at 0
-            // and 200 ms give a single write at about 500 ms.
-            lock (gate) { timer?.Dispose(); timer = new Timer(_ => Write(), null, 300, Timeout.Infinite); }
+            // and 200 ms give a single write at about 500 ms. A failed write (a locked file, or a
+            // list changed while it was serialized) is logged; the next Save writes again.
+            lock (gate) { timer?.Dispose(); timer = new Timer(_ => { try { Write(); } catch (Exception e) { UpdateFlow.Log("состояние не записано: " + e.Message); } }, null, 300, Timeout.Infinite); }
         }
         /// <summary>
         /// UTF-8 без BOM, с принудительной записью на диск через временный файл

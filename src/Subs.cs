@@ -110,7 +110,7 @@ namespace BrasaVel
                 }
             }
             catch (WebException e) when (e.Response is HttpWebResponse er)
-            { throw new InvalidOperationException(er.StatusCode == HttpStatusCode.NotFound ? "код не найден (404)" : "сервер ответил " + (int)er.StatusCode); }
+            { using (er) throw new InvalidOperationException(er.StatusCode == HttpStatusCode.NotFound ? "код не найден (404)" : "сервер ответил " + (int)er.StatusCode); }
             catch (WebException e) { throw new InvalidOperationException(e.Status == WebExceptionStatus.Timeout ? "сервер подписки не ответил за 12 секунд" : "не удалось скачать: " + e.Message); }
         }
     }

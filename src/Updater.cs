@@ -312,9 +312,10 @@ namespace BrasaVel
                 catch (WebException we) when (we.Response is HttpWebResponse h
                     && h.StatusCode == HttpStatusCode.NotFound)
                 {
+                    h.Dispose();
                     throw new InvalidOperationException("на сервере нет файла обновления");
                 }
-                catch (Exception e) { last = e; Thread.Sleep(1200); }
+                catch (Exception e) { last = e; (e as WebException)?.Response?.Dispose(); Thread.Sleep(1200); }
             }
             // Errors that already carry a meaning, such as a bad signature or a corrupted file,
             // are passed on as they are; anything else is wrapped in a "no answer" message.
@@ -794,6 +795,8 @@ namespace BrasaVel
                 if (manual || Phase != "ready") Set("checking");
                 var info = await System.Threading.Tasks.Task.Run(Updater.Check);
                 CheckedAt = DateTime.Now;
+                // An install begun during the check owns the phase and the stage.
+                if (Phase == "applying") return;
                 // need: the release is newer than the built-in 2.3.1 and some file differs. It is
                 // offered only when manual, critical, or this device's bucket falls within the
                 // rollout percentage.
@@ -829,7 +832,7 @@ namespace BrasaVel
             { Error = e.Message; Log("обновление: " + e.Message);
               // A failed check still ends in "ready" when the previously chosen release is fully
               // staged, so a network error does not hide a download that is already finished.
-              Set(Info != null && Updater.IsStaged(Info) ? "ready" : "error"); }
+              if (Phase != "applying") Set(Info != null && Updater.IsStaged(Info) ? "ready" : "error"); }
             finally { busy = false; }
         }
 

@@ -37,6 +37,23 @@ namespace BrasaVel.Tests
         }
 
         [Fact]
+        public void FailedDelayedWriteIsLoggedAndTheNextSaveLands()
+        {
+            // state.json taken by a folder: the write on the timer's thread fails
+            string file = Path.Combine(Store.Dir, "state.json");
+            var s = new Store();
+            Directory.CreateDirectory(file);
+            s.Save();
+            string log = Path.Combine(Store.LogDir, "app.log");
+            Assert.True(Until(() => File.Exists(log) && File.ReadAllText(log).Contains("состояние не записано")));
+
+            Directory.Delete(file);
+            s.Data.Selected = "kept";
+            s.Save();
+            Assert.True(Until(() => File.Exists(file) && new Store().Data.Selected == "kept"));
+        }
+
+        [Fact]
         public void BrokenStateIsRecovered()
         {
             string file = Path.Combine(Store.Dir, "state.json");
