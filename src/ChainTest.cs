@@ -373,7 +373,7 @@ namespace BrasaVel {
             // tested a single cluster of one country.
             var servers = C.Data.Subs[0].Servers.Where(s => s.Supported && s.Kind == "link" &&
                                                             s.Security == "reality" && s.Network == "tcp")
-                           .GroupBy(s => Ui.SplitFlag(s.Name).Item1).Select(g => g.First()).Take(3).ToList();
+                           .GroupBy(s => Ui.SplitFlag(s.Name).flag).Select(g => g.First()).Take(3).ToList();
 
             // Writes one server's xray config and stops.
             // AV_WRITE_XRAY=<json-path>|<socks-port>[|server index or name part]

@@ -681,8 +681,8 @@ namespace BrasaVel
         {
             string st = C.Engine.Status;
             var sel = C.Store.Find(C.Data.Selected);
-            // Item2 of the split name is the country text. It is empty when no server is selected.
-            string country = sel == null ? "" : Ui.SplitFlag(sel.Name).Item2;
+            // The rest of the split name is the country text. It is empty when no server is selected.
+            string country = sel == null ? "" : Ui.SplitFlag(sel.Name).rest;
 
             F<Ellipse>("TitleDot").Fill = st == "on" ? Ui.Green : (st == "starting" || st == "stopping") ? Ui.Cyan : (Brush)new BrushConverter().ConvertFromString("#3A465C");
             F<TextBlock>("TitleStatus").Text = st switch
@@ -932,7 +932,7 @@ namespace BrasaVel
                 C.Data.Pings.TryGetValue(sel.Id, out var pr);
                 int? ms = pr?.Ms;
                 F<TextBlock>("PickPing").Text = Ui.PingText(ms);
-                F<TextBlock>("PickPing").Foreground = Ui.PingColors(ms).Item1;
+                F<TextBlock>("PickPing").Foreground = Ui.PingColors(ms).Fg;
 
                 F<Image>("RouteFlag").Source = flagImg;
                 F<TextBlock>("RouteName").Text = label;
@@ -1070,7 +1070,7 @@ namespace BrasaVel
         {
             raceTimer?.Stop();
             F<TextBlock>("RaceClock").Text = at + " мс";
-            string name = Ui.SplitFlag(s.Name).Item2;
+            string name = Ui.SplitFlag(s.Name).rest;
             for (int i = 0; i < race.Count; i++)
             {
                 if (race[i].Title.StartsWith(name + "  ·"))

@@ -197,7 +197,7 @@ namespace BrasaVel
                 .Where(s => s.Supported && s.Kind == "link" && s.Security == "reality" && s.Network == "tcp").ToList();
             // Три сервера из разных стран; первый повторяется в конце, чтобы проверить
             // переключение обратно.
-            var picks = supported.GroupBy(s => Ui.SplitFlag(s.Name).Item1).Select(g => g.First()).Take(3).ToList();
+            var picks = supported.GroupBy(s => Ui.SplitFlag(s.Name).flag).Select(g => g.First()).Take(3).ToList();
             // Example: servers from countries A, A, B, C, D give picks A1, B, C, A1, which means
             // four passes. With no candidates the loop is skipped, and only the smart and
             // disconnect steps run.

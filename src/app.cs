@@ -472,7 +472,7 @@ public static class App
         Server sel = C.Store.Find(C.Data.Selected);
         // When connected, the second part of Ui.SplitFlag on the selected server's name goes on a
         // second line.
-        string point = on ? "AV app — подключено" + (sel != null ? "\n" + Ui.SplitFlag(sel.Name).Item2 : "") : "AV app — отключено";
+        string point = on ? "AV app — подключено" + (sel != null ? "\n" + Ui.SplitFlag(sel.Name).rest : "") : "AV app — отключено";
         // NotifyIcon text in .NET Framework is limited to 63 characters, so longer text is
         // truncated.
         tray.Text = point.Length > 63 ? point.Substring(0, 63) : point;
