@@ -626,10 +626,10 @@ namespace BrasaVel
             {
                 // Each ring's RenderTransform must be a RotateTransform in the XAML. Otherwise the
                 // entry holds null and BeginAnimation throws below.
-                rings.Add((((Ellipse)F<Ellipse>("Ring1")).RenderTransform as RotateTransform, 60, false));
-                rings.Add((((Ellipse)F<Ellipse>("Ring2")).RenderTransform as RotateTransform, 26, true));
-                rings.Add((((Ellipse)F<Ellipse>("Ring3")).RenderTransform as RotateTransform, 90, false));
-                rings.Add((((Ellipse)F<Ellipse>("Ring4")).RenderTransform as RotateTransform, 1.1, false));
+                rings.Add((F<Ellipse>("Ring1").RenderTransform as RotateTransform, 60, false));
+                rings.Add((F<Ellipse>("Ring2").RenderTransform as RotateTransform, 26, true));
+                rings.Add((F<Ellipse>("Ring3").RenderTransform as RotateTransform, 90, false));
+                rings.Add((F<Ellipse>("Ring4").RenderTransform as RotateTransform, 1.1, false));
             }
             // While connecting or racing, ring 2 turns once per 3 s instead of 26 s. While
             // connected, ring 1 turns once per 30 s instead of 60 s.

@@ -63,10 +63,10 @@ namespace BrasaVel
         public Sub Sub;
         public bool IsJson;
 
-        public Brush LinksBg => IsJson ? (Brush)BrasaVel.Ui.Clear   : BrasaVel.Ui.CyanBg;
-        public Brush LinksFg => IsJson ? (Brush)BrasaVel.Ui.Muted   : BrasaVel.Ui.Text;
-        public Brush JsonBg  => IsJson ? (Brush)BrasaVel.Ui.CyanBg  : BrasaVel.Ui.Clear;
-        public Brush JsonFg  => IsJson ? (Brush)BrasaVel.Ui.Text    : BrasaVel.Ui.Muted;
+        public Brush LinksBg => IsJson ? BrasaVel.Ui.Clear   : BrasaVel.Ui.CyanBg;
+        public Brush LinksFg => IsJson ? BrasaVel.Ui.Muted   : BrasaVel.Ui.Text;
+        public Brush JsonBg  => IsJson ? BrasaVel.Ui.CyanBg  : BrasaVel.Ui.Clear;
+        public Brush JsonFg  => IsJson ? BrasaVel.Ui.Text    : BrasaVel.Ui.Muted;
 
         bool busy;
         public bool   Busy { get => busy; set { busy = value; Raise("Busy"); Raise("RefreshGlyph"); } }

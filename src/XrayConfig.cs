@@ -162,7 +162,7 @@ namespace BrasaVel {
                 foreach (var r in rules){
                     // For example, inboundTag [socks] becomes [socks, tun], so the config's socks
                     // and http rules also apply to tunnelled traffic.
-                    var tags = Json.Arr(Json.Get(r,"inboundTag")).Select(x=> x==null? (string)null : x.ToString()).ToList();
+                    var tags = Json.Arr(Json.Get(r,"inboundTag")).Select(x=> x==null? null : x.ToString()).ToList();
                     if (tags.Contains("socks") || tags.Contains("http")){ tags.Add("tun"); r["inboundTag"]=tags.Cast<object>().ToList(); }
                 }
             }
