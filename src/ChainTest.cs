@@ -317,22 +317,22 @@ namespace BrasaVel {
             // always unrepresentative.
             if (Environment.GetEnvironmentVariable("AV_SUB_TEST") == "1") {
                 Environment.SetEnvironmentVariable("AV_TEST_NOSYSPROXY", "1");
-                var U = new Controller();
-                U.S.Mode = "proxy";
-                U.Connect().GetAwaiter().GetResult();
+                var ctrl = new Controller();
+                ctrl.S.Mode = "proxy";
+                ctrl.Connect().GetAwaiter().GetResult();
                 // Three connected runs are made because the first one alone is not representative.
                 for (int i = 0; i < 3; i++) {
                     var sw = Stopwatch.StartNew();
                     // RefreshSub returns the number of servers, which is reported next to the
                     // time.
-                    try { int n = U.RefreshSub(U.Data.Subs[0]).GetAwaiter().GetResult();
+                    try { int n = ctrl.RefreshSub(ctrl.Data.Subs[0]).GetAwaiter().GetResult();
                           P("подключён: подписка обновлена за " + sw.ElapsedMilliseconds + " мс, серверов " + n); }
                     catch (Exception e) { P("подключён: ОШИБКА за " + sw.ElapsedMilliseconds + " мс: " + e.Message); }
                 }
-                U.Disconnect().GetAwaiter().GetResult();
+                ctrl.Disconnect().GetAwaiter().GetResult();
                 // A single refresh after disconnecting serves as the comparison.
                 var s2 = Stopwatch.StartNew();
-                try { int n2 = U.RefreshSub(U.Data.Subs[0]).GetAwaiter().GetResult();
+                try { int n2 = ctrl.RefreshSub(ctrl.Data.Subs[0]).GetAwaiter().GetResult();
                       P("отключён: подписка обновлена за " + s2.ElapsedMilliseconds + " мс, серверов " + n2); }
                 catch (Exception e) { P("отключён: ОШИБКА: " + e.Message); }
                 return 0;
@@ -346,21 +346,21 @@ namespace BrasaVel {
             if (dumpSb != null) { File.WriteAllText(dumpSb, Json.Stringify(SingBox.Build(new Settings { Mode = "tun" }, 20808, "CALVOTOR app 1", 0))); P("записан " + dumpSb); return 0; }
             // Every server's latency through the chosen path.
             if (Environment.GetEnvironmentVariable("AV_PING_TEST") == "1") {
-                var P0 = new Controller();
-                P0.RefreshSub(P0.Data.Subs[0]).GetAwaiter().GetResult();
+                var ctrl = new Controller();
+                ctrl.RefreshSub(ctrl.Data.Subs[0]).GetAwaiter().GetResult();
                 var sw = Stopwatch.StartNew();
                 // The path kind comes from AV_PING_KIND and defaults to "proxy".
-                P0.Ping(null, Environment.GetEnvironmentVariable("AV_PING_KIND") ?? "proxy").GetAwaiter().GetResult();
+                ctrl.Ping(null, Environment.GetEnvironmentVariable("AV_PING_KIND") ?? "proxy").GetAwaiter().GetResult();
                 P("=== пинг через прокси за " + sw.ElapsedMilliseconds / 1000 + " с");
                 int alive = 0;
-                foreach (var s in P0.Store.All().Where(x => x.Supported)) {
+                foreach (var s in ctrl.Store.All().Where(x => x.Supported)) {
                     // A server with no ping entry gets -2; any negative value prints ✕ and is not
                     // counted as alive.
-                    int m = P0.Data.Pings.TryGetValue(s.Id, out var pr) ? pr.Ms : -2;
+                    int m = ctrl.Data.Pings.TryGetValue(s.Id, out var pr) ? pr.Ms : -2;
                     if (m >= 0) alive++;
                     P("  " + (m >= 0 ? m + " мс" : "✕").PadRight(8) + s.Name + "  " + s.Address + ":" + s.Port);
                 }
-                P("живых " + alive + " из " + P0.Store.All().Count(x => x.Supported));
+                P("живых " + alive + " из " + ctrl.Store.All().Count(x => x.Supported));
                 return 0;
             }
             var C = new Controller();

@@ -2000,8 +2000,8 @@ namespace BrasaVel
                     return;
                 }
                 // Автозапуск меняем в фоне, чтобы не подвешивать окно.
-                var okws = await Task.Run(() => Sys.SetAutostart(on));
-                if (!okws)
+                var ok = await Task.Run(() => Sys.SetAutostart(on));
+                if (!ok)
                 {
                     Toast("Не удалось изменить автозапуск.", "bad");
                     F<CheckBox>("SetAutostart").IsChecked = !on;

@@ -98,10 +98,10 @@ namespace BrasaVel {
             }
             // Domain rules apply in every mode. A key such as example.org becomes
             // domain:example.org. Direct is added before vpn.
-            var dDomDirect = s.DomainRules.Where(kv=>kv.Value=="direct").Select(kv=>"domain:"+kv.Key).ToList();
-            var dDomVpn    = s.DomainRules.Where(kv=>kv.Value=="vpn").Select(kv=>"domain:"+kv.Key).ToList();
-            if (dDomDirect.Count>0) rules.Add(Rule("domain",dDomDirect,"outboundTag","direct"));
-            if (dDomVpn.Count>0)    rules.Add(To(Rule("domain",dDomVpn),target));
+            var domainDirect = s.DomainRules.Where(kv=>kv.Value=="direct").Select(kv=>"domain:"+kv.Key).ToList();
+            var domainVpn    = s.DomainRules.Where(kv=>kv.Value=="vpn").Select(kv=>"domain:"+kv.Key).ToList();
+            if (domainDirect.Count>0) rules.Add(Rule("domain",domainDirect,"outboundTag","direct"));
+            if (domainVpn.Count>0)    rules.Add(To(Rule("domain",domainVpn),target));
             return rules;
         }
 
