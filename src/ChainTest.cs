@@ -364,7 +364,7 @@ namespace BrasaVel {
                 return 0;
             }
             var C = new Controller();
-            P("=== CALVOTOR app 2.3.1 · проверка маршрута туннеля " + DateTime.Now.ToString("HH:mm:ss"));
+            P("=== CALVOTOR app " + App.Version + " · проверка маршрута туннеля " + DateTime.Now.ToString("HH:mm:ss"));
             // Without a subscription there is nothing to test, so the run ends with code 2.
             if (C.Data.Subs.Count == 0) { P("нет подписок в профиле"); return 2; }
             C.RefreshSub(C.Data.Subs[0]).GetAwaiter().GetResult();

@@ -64,7 +64,7 @@ namespace BrasaVel
                 ["x-device-os"]    = "Windows",
                 ["x-ver-os"]       = relCode + "_10.0." + build,
                 ["x-device-locale"]= System.Globalization.CultureInfo.CurrentCulture.Name.Replace('-', '_'),
-                ["x-app-version"]  = "2.3.1",
+                ["x-app-version"]  = App.Version,
             };
             return cache;
         }

@@ -1952,7 +1952,7 @@ namespace BrasaVel
                 var sel = C.Store.Find(C.Data.Selected);
                 // The report is plain text: a header with versions, mode and status, then the
                 // selected server, then one line per check.
-                string text = "CALVOTOR app 2.3.1 · xray " + App.XrayVersion + " · " + C.S.Mode + " · " + C.Engine.Status
+                string text = "CALVOTOR app " + App.Version + " · xray " + App.XrayVersion + " · " + C.S.Mode + " · " + C.Engine.Status
                     + "\n" + (sel != null ? "Сервер: " + sel.Name + " (" + sel.Label + ")" : "Сервер не выбран")
                     + "\n" + string.Join("\n", checks.Select(x => x.Icon + " " + x.Title + ": " + x.Text));
                 try { Clipboard.SetText(text); Toast("Отчёт скопирован — вставьте его в чат поддержки.", "ok"); } catch { }
@@ -2032,7 +2032,7 @@ namespace BrasaVel
                 if (u == null || !Updater.Enabled) { Toast("Это сборка для проверки — она не обновляется.", "warn"); return; }
                 if (u.Phase == "ready") { OpenUpdate(); return; }
                 await u.Run(true);
-                if (u.Phase == "latest") Toast("У вас последняя версия — 2.3.1.", "ok");
+                if (u.Phase == "latest") Toast("У вас последняя версия — " + App.Version + ".", "ok");
                 else if (u.Phase == "error") Toast("Не удалось проверить обновления: " + u.Error, "bad");
                 else if (u.Phase == "ready") OpenUpdate();
             };
@@ -2093,7 +2093,7 @@ namespace BrasaVel
             updDone = true;
             F<TextBlock>("UpdEyebrow").Text = "ОБНОВЛЕНО";
             F<TextBlock>("UpdFromLabel").Text = "БЫЛА"; F<TextBlock>("UpdToLabel").Text = "ТЕПЕРЬ";
-            F<TextBlock>("UpdFrom").Text = from; F<TextBlock>("UpdTo").Text = "2.3.1";
+            F<TextBlock>("UpdFrom").Text = from; F<TextBlock>("UpdTo").Text = App.Version;
             F<TextBlock>("UpdSize").Text = "готово";
             FillNotes(C.Data.UpdateNotes, "Исправления и ускорение.");
             updNotesFor = null;
@@ -2177,7 +2177,7 @@ namespace BrasaVel
                 : ph == "downloading" && info != null ? "скачивается " + info.Version
                 : ph == "checking" ? "проверяю обновления…"
                 : ph == "error" ? "обновления: " + u.Error : "";
-            F<TextBlock>("AboutLine").Text = "Версия 2.3.1"
+            F<TextBlock>("AboutLine").Text = "Версия " + App.Version
                 + (verNote == "" ? "" : " · " + verNote)
                 + " · ядро Xray " + (App.XrayVersion == "" ? "…" : App.XrayVersion)
                 + " · журналы: " + Store.LogDir;
@@ -2200,7 +2200,7 @@ namespace BrasaVel
             if (updDone || info == null) return; // экран после обновления рисует ShowUpdated
             F<TextBlock>("UpdEyebrow").Text = info.Critical ? "ВАЖНОЕ ОБНОВЛЕНИЕ" : "ОБНОВЛЕНИЕ";
             F<TextBlock>("UpdFromLabel").Text = "СЕЙЧАС"; F<TextBlock>("UpdToLabel").Text = "НОВАЯ";
-            F<TextBlock>("UpdFrom").Text = "2.3.1"; F<TextBlock>("UpdTo").Text = info.Version;
+            F<TextBlock>("UpdFrom").Text = App.Version; F<TextBlock>("UpdTo").Text = info.Version;
             // "only new" is added when fewer files need downloading than the release holds.
             F<TextBlock>("UpdSize").Text = Ui.Bytes(info.NeedBytes) + (info.Need.Count < info.Files.Count ? " · только новое" : "");
             if (updNotesFor != info.Version) { FillNotes(info.Notes, "Исправления и ускорение."); updNotesFor = info.Version; }
@@ -2241,7 +2241,7 @@ namespace BrasaVel
             F<Button>("AdminBtn").Visibility = C.IsAdmin ? Visibility.Collapsed : Visibility.Visible;
             // RenderUpdate below rewrites this line with the update note when an updater exists.
             // This text stays only when there is none.
-            F<TextBlock>("AboutLine").Text = "Версия 2.3.1 · ядро Xray " + (App.XrayVersion == "" ? "…" : App.XrayVersion) + " · журналы: " + Store.LogDir;
+            F<TextBlock>("AboutLine").Text = "Версия " + App.Version + " · ядро Xray " + (App.XrayVersion == "" ? "…" : App.XrayVersion) + " · журналы: " + Store.LogDir;
             RenderUpdate();
         }
 

@@ -27,7 +27,7 @@ namespace BrasaVel
 
     public static class Subs
     {
-        public static readonly string UserAgent = "AV-app/2.3.1 (Windows NT 10.0; Win64; x64)";
+        public static readonly string UserAgent = "AV-app/" + App.Version + " (Windows NT 10.0; Win64; x64)";
         /// <summary>
         /// Sets TLS 1.2 as the only protocol for the whole process the first time Subs is used.
         /// </summary>

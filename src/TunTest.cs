@@ -178,7 +178,7 @@ namespace BrasaVel
             // Прогон сам отвечает на вопрос о другом VPN — отменой.
             ctrl.FailedOver += (from, to) => P("  СТОРОЖ: «" + from.Name + "» замолчал → переключил на «" + to.Name + "»");
             ctrl.ConfirmOtherVpn = names => { P("  мешает другой VPN: " + string.Join(", ", names)); return "cancel"; };
-            P("=== CALVOTOR app 2.3.1 · TUN-тест " + DateTime.Now.ToString("HH:mm:ss") +
+            P("=== CALVOTOR app " + App.Version + " · TUN-тест " + DateTime.Now.ToString("HH:mm:ss") +
               " · права администратора: " + (ctrl.IsAdmin ? "да" : "НЕТ"));
 
             var others = Controller.OtherTunnels();

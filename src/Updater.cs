@@ -329,8 +329,8 @@ namespace BrasaVel
         /// </summary>
         public static UpdInfo Check() => Try(px =>
         {
-            // The query string carries the built-in version 2.3.1.
-            using var rs = Get(BaseUrl + "latest.json?v=2.3.1", px);
+            // The query string carries the built-in version, App.Version.
+            using var rs = Get(BaseUrl + "latest.json?v=" + App.Version, px);
             using var sr = new StreamReader(rs.GetResponseStream(), Encoding.UTF8);
             var info = ParseSigned(sr.ReadToEnd());
             FillNeed(info);
@@ -485,8 +485,8 @@ namespace BrasaVel
                 // The saved envelope is verified again rather than trusted from the earlier run.
                 var prev = ParseSigned(File.ReadAllText(
                     Path.Combine(StageRoot, version, "signed.json"), Encoding.UTF8));
-                // Only releases newer than the built-in version 2.3.1 are offered.
-                if (Compare(prev.Version, "2.3.1") <= 0) return null;
+                // Only releases newer than the built-in version App.Version are offered.
+                if (Compare(prev.Version, App.Version) <= 0) return null;
                 FillNeed(prev);
                 // The installed files are diffed again, so a stage that is already fully installed
                 // returns null.
@@ -533,7 +533,7 @@ namespace BrasaVel
                 }
                 catch { return HelperBadSig; }
 
-                if (Compare(info.Version, "2.3.1") <= 0) return HelperNotNewer;
+                if (Compare(info.Version, App.Version) <= 0) return HelperNotNewer;
                 FillNeed(info);
                 // Nothing differs from what is installed, so this is reported as already
                 // installed.
@@ -797,10 +797,10 @@ namespace BrasaVel
                 CheckedAt = DateTime.Now;
                 // An install begun during the check owns the phase and the stage.
                 if (Phase == "applying") return;
-                // need: the release is newer than the built-in 2.3.1 and some file differs. It is
-                // offered only when manual, critical, or this device's bucket falls within the
-                // rollout percentage.
-                bool need = Updater.Compare(info.Version, "2.3.1") > 0 && info.Need.Count > 0;
+                // need: the release is newer than the built-in App.Version and some file differs.
+                // It is offered only when manual, critical, or this device's bucket falls within
+                // the rollout percentage.
+                bool need = Updater.Compare(info.Version, App.Version) > 0 && info.Need.Count > 0;
                 bool newer = need && (manual || info.Critical
                     || Updater.Bucket() < info.Rollout);
                 if (!newer)
@@ -895,9 +895,9 @@ namespace BrasaVel
         // После замены — запись, чтобы новый процесс показал заметки и сам вернул VPN.
         public static void Finish(Controller c, UpdInfo info, bool resume)
         {
-            // UpdatedFrom is the built-in version 2.3.1, the version running before the swap.
+            // UpdatedFrom is the built-in version App.Version, the version running before the swap.
             c.Data.UpdateReady = null;
-            c.Data.UpdatedFrom = "2.3.1";
+            c.Data.UpdatedFrom = App.Version;
             c.Data.UpdateNotes = info.Notes;
             c.Data.ResumeAfterUpdate = resume;
             c.Store.Save(true);
