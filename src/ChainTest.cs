@@ -110,8 +110,8 @@ namespace BrasaVel {
         /// Maps each child process created by Start to its collected output, so the finally block
         /// of the chain check can print the tail of that output after killing the process.
         /// </summary>
-        static readonly System.Collections.Generic.Dictionary<Process, StringBuilder> logs =
-            new System.Collections.Generic.Dictionary<Process, StringBuilder>();
+        static readonly Dictionary<Process, StringBuilder> logs =
+            new Dictionary<Process, StringBuilder>();
         /// <summary>
         /// Both children run from Engine.BinDir, and the asset variable points the core at its data
         /// files there; GOMEMLIMIT is the Go runtime's soft memory limit.

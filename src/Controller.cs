@@ -405,8 +405,8 @@ namespace BrasaVel {
       Action<Server, int> onFinal = (s, ms) => { if (ms < 0) { lock (failed) failed.Add(s); } else onResult(s, ms); };
       try {
         if (kind == "proxy") {
-          await Net.ProxyDelayAll(servers, Engine.Xray, BrasaVel.Engine.BinDir, 31000, onFinal, 8000, 3);
-          if (failed.Count > 0) await Net.ProxyDelayAll(failed, Engine.Xray, BrasaVel.Engine.BinDir, 31000, onResult, 10000, 2);
+          await Net.ProxyDelayAll(servers, Engine.Xray, Engine.BinDir, 31000, onFinal, 8000, 3);
+          if (failed.Count > 0) await Net.ProxyDelayAll(failed, Engine.Xray, Engine.BinDir, 31000, onResult, 10000, 2);
         } else {
           await TlsPinger.PingAll(servers, onResult);
         }

@@ -158,7 +158,7 @@ namespace BrasaVel
                 }
             }
             catch { }
-            return System.Environment.OSVersion.Version.Build;
+            return Environment.OSVersion.Version.Build;
         }
 
         // Заглушки, которые производители оставляют в BIOS вместо модели.
@@ -216,7 +216,7 @@ namespace BrasaVel
         {
             try
             {
-                using (var k = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"HARDWARE\DESCRIPTION\System\BIOS"))
+                using (var k = Registry.LocalMachine.OpenSubKey(@"HARDWARE\DESCRIPTION\System\BIOS"))
                 {
                     if (k == null) return "";
 

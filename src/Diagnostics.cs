@@ -179,7 +179,7 @@ namespace BrasaVel
             var any = NetworkInterface.GetAllNetworkInterfaces()
                 .Where(n => n.OperationalStatus == OperationalStatus.Up && n.NetworkInterfaceType != NetworkInterfaceType.Loopback)
                 .SelectMany(n => n.GetIPProperties().UnicastAddresses)
-                .Any(u => u.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6
+                .Any(u => u.Address.AddressFamily == AddressFamily.InterNetworkV6
                           && !u.Address.IsIPv6LinkLocal && !u.Address.IsIPv6SiteLocal
                           && !u.Address.IsIPv6Teredo && (u.Address.GetAddressBytes()[0] & 0xFE) != 0xFC);
             if (!any) return Step("ok", "IPv6 у провайдера нет — утекать нечему");

@@ -36,7 +36,7 @@ namespace BrasaVel
         /// cannot touch state.tmp at the same time.
         /// </summary>
         readonly object gate = new object();
-        System.Threading.Timer timer;
+        Timer timer;
 
         public Store()
         {

@@ -34,15 +34,15 @@ namespace BrasaVel
         bool running;
         public int? Ping { get => ping; set { ping = value; Raise("PingText"); Raise("PingFg"); Raise("PingBg"); } }
         public bool Running { get => running; set { running = value; Raise("PingText"); Raise("PingFg"); } }
-        public string PingText => running ? "···" : BrasaVel.Ui.PingText(ping);
-        public Brush PingFg => running ? BrasaVel.Ui.Cyan : BrasaVel.Ui.PingColors(ping).Fg;
-        public Brush PingBg => BrasaVel.Ui.PingColors(ping).Bg;
+        public string PingText => running ? "···" : Ui.PingText(ping);
+        public Brush PingFg => running ? Ui.Cyan : Ui.PingColors(ping).Fg;
+        public Brush PingBg => Ui.PingColors(ping).Bg;
 
         public ServerVm(Server s, string subId)
         {
             S = s; SubId = subId;
-            var (flag, name) = BrasaVel.Ui.SplitFlag(s.Name);
-            Flag = BrasaVel.Ui.Flag(flag);
+            var (flag, name) = Ui.SplitFlag(s.Name);
+            Flag = Ui.Flag(flag);
             NoFlagGlyph = s.Notice ? "ℹ" : Flag == null ? "◆" : "";
             Title = s.Notice ? s.Name : (name != "" ? name : s.Name);
             Label = s.Supported ? s.Label : s.Why;
@@ -56,17 +56,17 @@ namespace BrasaVel
         public string Title { get; set; }
         public string Subtitle { get; set; }
         public string Announce { get; set; }
-        public Brush SubtitleBrush { get; set; } = BrasaVel.Ui.Muted;
+        public Brush SubtitleBrush { get; set; } = Ui.Muted;
         public Visibility AnnounceVisibility => !string.IsNullOrEmpty(Announce) ? Visibility.Visible : Visibility.Collapsed;
         public Visibility HeadActions => Sub != null ? Visibility.Visible : Visibility.Collapsed;
         public ObservableCollection<ServerVm> Servers { get; } = new ObservableCollection<ServerVm>();
         public Sub Sub;
         public bool IsJson;
 
-        public Brush LinksBg => IsJson ? BrasaVel.Ui.Clear   : BrasaVel.Ui.CyanBg;
-        public Brush LinksFg => IsJson ? BrasaVel.Ui.Muted   : BrasaVel.Ui.Text;
-        public Brush JsonBg  => IsJson ? BrasaVel.Ui.CyanBg  : BrasaVel.Ui.Clear;
-        public Brush JsonFg  => IsJson ? BrasaVel.Ui.Text    : BrasaVel.Ui.Muted;
+        public Brush LinksBg => IsJson ? Ui.Clear   : Ui.CyanBg;
+        public Brush LinksFg => IsJson ? Ui.Muted   : Ui.Text;
+        public Brush JsonBg  => IsJson ? Ui.CyanBg  : Ui.Clear;
+        public Brush JsonFg  => IsJson ? Ui.Text    : Ui.Muted;
 
         bool busy;
         public bool   Busy { get => busy; set { busy = value; Raise("Busy"); Raise("RefreshGlyph"); } }
@@ -79,8 +79,8 @@ namespace BrasaVel
         public string Title { get; set; }
         public double BarWidth { get; set; }
         public string Result { get; set; }
-        public Brush TitleBrush { get; set; } = BrasaVel.Ui.Soft;
-        public Brush ResultBrush { get; set; } = BrasaVel.Ui.Muted;
+        public Brush TitleBrush { get; set; } = Ui.Soft;
+        public Brush ResultBrush { get; set; } = Ui.Muted;
         public double RowOpacity { get; set; } = 1;
     }
 
@@ -96,8 +96,8 @@ namespace BrasaVel
         public Flow F;
         public string Time => F.T.ToString("HH:mm:ss");
         public string Badge => F.Route == "vpn" ? "VPN" : F.Route == "block" ? "BLOCK" : "DIRECT";
-        public Brush BadgeFg => F.Route == "vpn" ? BrasaVel.Ui.Cyan : F.Route == "block" ? BrasaVel.Ui.Red : BrasaVel.Ui.Soft;
-        public Brush BadgeBg => F.Route == "vpn" ? BrasaVel.Ui.CyanBg : F.Route == "block" ? BrasaVel.Ui.RedBg : BrasaVel.Ui.SoftBg;
+        public Brush BadgeFg => F.Route == "vpn" ? Ui.Cyan : F.Route == "block" ? Ui.Red : Ui.Soft;
+        public Brush BadgeBg => F.Route == "vpn" ? Ui.CyanBg : F.Route == "block" ? Ui.RedBg : Ui.SoftBg;
         public string Host => F.Host + ":" + F.Port + (F.Net == "udp" ? " · udp" : "");
         public string Via => F.Via;
     }
@@ -114,12 +114,12 @@ namespace BrasaVel
             get => route;
             set { route = value; foreach (var p in new[] { "VpnBg", "VpnFg", "AutoBg", "AutoFg", "DirectBg", "DirectFg" }) Raise(p); }
         }
-        public Brush VpnBg => route == "vpn" ? BrasaVel.Ui.CyanBg : BrasaVel.Ui.Clear;
-        public Brush VpnFg => route == "vpn" ? BrasaVel.Ui.Cyan : BrasaVel.Ui.Muted;
-        public Brush AutoBg => route == "auto" ? BrasaVel.Ui.VioletBg : BrasaVel.Ui.Clear;
-        public Brush AutoFg => route == "auto" ? BrasaVel.Ui.Text : BrasaVel.Ui.Muted;
-        public Brush DirectBg => route == "direct" ? BrasaVel.Ui.SoftBg : BrasaVel.Ui.Clear;
-        public Brush DirectFg => route == "direct" ? BrasaVel.Ui.Soft : BrasaVel.Ui.Muted;
+        public Brush VpnBg => route == "vpn" ? Ui.CyanBg : Ui.Clear;
+        public Brush VpnFg => route == "vpn" ? Ui.Cyan : Ui.Muted;
+        public Brush AutoBg => route == "auto" ? Ui.VioletBg : Ui.Clear;
+        public Brush AutoFg => route == "auto" ? Ui.Text : Ui.Muted;
+        public Brush DirectBg => route == "direct" ? Ui.SoftBg : Ui.Clear;
+        public Brush DirectFg => route == "direct" ? Ui.Soft : Ui.Muted;
     }
 
     public class CheckVm : Vm
@@ -134,9 +134,9 @@ namespace BrasaVel
             set { state = value; foreach (var p in new[] { "Icon", "IconFg", "IconBg", "Border" }) Raise(p); }
         }
         public string Icon => state == "ok" ? "✓" : state == "warn" ? "!" : state == "bad" ? "✕" : "…";
-        public Brush IconFg => state == "ok" ? BrasaVel.Ui.Green : state == "warn" ? BrasaVel.Ui.Gold : state == "bad" ? BrasaVel.Ui.Red : BrasaVel.Ui.Cyan;
-        public Brush IconBg => state == "ok" ? BrasaVel.Ui.GreenBg : state == "warn" ? BrasaVel.Ui.GoldBg : state == "bad" ? BrasaVel.Ui.RedBg : BrasaVel.Ui.NeutralBg;
-        public Brush Border => state == "warn" ? BrasaVel.Ui.GoldLine : state == "bad" ? BrasaVel.Ui.RedLine : BrasaVel.Ui.Line;
+        public Brush IconFg => state == "ok" ? Ui.Green : state == "warn" ? Ui.Gold : state == "bad" ? Ui.Red : Ui.Cyan;
+        public Brush IconBg => state == "ok" ? Ui.GreenBg : state == "warn" ? Ui.GoldBg : state == "bad" ? Ui.RedBg : Ui.NeutralBg;
+        public Brush Border => state == "warn" ? Ui.GoldLine : state == "bad" ? Ui.RedLine : Ui.Line;
 
         string text = "проверяю…";
         public string Text { get => text; set => Set(ref text, value); }
@@ -148,7 +148,7 @@ namespace BrasaVel
         public string Hint { get; set; }
         public ImageSource Flag { get; set; }
         public Visibility FlagVisibility => Flag != null ? Visibility.Visible : Visibility.Collapsed;
-        public Brush Bg { get; set; } = BrasaVel.Ui.Clear;
+        public Brush Bg { get; set; } = Ui.Clear;
         public Action Run;
     }
 

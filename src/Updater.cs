@@ -754,7 +754,7 @@ namespace BrasaVel
         /// Raised on every phase change and on throttled progress, and can be raised on a
         /// background thread during downloads.
         /// </summary>
-        public event System.Action Changed;
+        public event Action Changed;
 
         // idle · checking · latest · downloading · ready · applying · error
         public string Phase { get; private set; } = "idle";
@@ -773,11 +773,11 @@ namespace BrasaVel
             {
                 var p = C.Engine.Ports;
                 if (C.Engine.Status != "on" || p == null)
-                    return new System.Net.IWebProxy[2];
-                return new System.Net.IWebProxy[]
+                    return new IWebProxy[2];
+                return new IWebProxy[]
                 {
-                    new System.Net.WebProxy("127.0.0.1", p.Http), null,
-                    new System.Net.WebProxy("127.0.0.1", p.Http),
+                    new WebProxy("127.0.0.1", p.Http), null,
+                    new WebProxy("127.0.0.1", p.Http),
                 };
             };
         }

@@ -350,7 +350,7 @@ public static class App
                     shell.OpenUpdate();
                     if (v == "apply")
                     {
-                        ((System.Windows.Controls.Button)shell.W.FindName("UpdGo")).RaiseEvent(new System.Windows.RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
+                        ((System.Windows.Controls.Button)shell.W.FindName("UpdGo")).RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
                         // Clicking UpdGo starts installing; the capture happens mid-install to
                         // show the progress frame.
                         await Task.Delay(300); // перехватили до завершения — нужен кадр «ставлю»
@@ -359,11 +359,11 @@ public static class App
                 else if (v == "updated") { if (!AfterUpdate) shell.ShowUpdated("2.1.0"); /* после настоящего обновления панель уже открыта */ }
                 else shell.GoTo(v);
                 if (v == "doctor")
-                    ((System.Windows.Controls.Button)shell.W.FindName("RunDiag")).RaiseEvent(new System.Windows.RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
+                    ((System.Windows.Controls.Button)shell.W.FindName("RunDiag")).RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
                 // The diagnostics view waits 9 s and "apps" waits 4 s so results can render; other
                 // views wait 1.5 s.
                 await Task.Delay(v == "doctor" ? 9000 : v == "apps" ? 4000 : 1500);
-                var fe = (System.Windows.FrameworkElement)shell.W.Content;
+                var fe = (FrameworkElement)shell.W.Content;
                 var dpi = VisualTreeHelper.GetDpi(fe);
                 // The bitmap is sized in device pixels; for example, 800 units wide at DpiScaleX
                 // 1.5 gives 1200 pixels.
