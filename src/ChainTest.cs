@@ -384,7 +384,7 @@ namespace BrasaVel {
             if (dump != null && servers.Count > 0) {
                 var parts = dump.Split('|');
                 var s = new Settings { Mode = "proxy", Route = "global" };
-                int idx; var srv = parts.Length > 2 && !int.TryParse(parts[2], out idx)
+                var srv = parts.Length > 2 && !int.TryParse(parts[2], out _)
                     ? C.Data.Subs[0].Servers.First(x => x.Name.Contains(parts[2]))
                     : servers[parts.Length > 2 ? int.Parse(parts[2]) : 0];
                 File.WriteAllText(parts[0], Json.Stringify(XrayConfig.Build(srv, s,
