@@ -175,7 +175,7 @@ namespace BrasaVel
             name = name ?? "";
             var m = Ri.Match(name);
             if (!m.Success) return ("", name.Trim());
-            var flag = new string(new[] { (char)(97 + m.Groups[1].Value[0] - 0xDDE6), (char)(97 + m.Groups[2].Value[0] - 0xDDE6) });
+            var flag = new string(new[] { (char)('a' + m.Groups[1].Value[0] - 0xDDE6), (char)('a' + m.Groups[2].Value[0] - 0xDDE6) });
             var rest = Regex.Replace(name.Remove(m.Index, m.Length), @"\s+", " ").Trim();
             return (flag, rest);
         }
